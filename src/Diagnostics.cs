@@ -37,7 +37,7 @@ namespace VoidCrewVRUIFix
             report.AppendLine("==================== Void Crew VR UI Fix diagnostics ====================");
 
             Section(report, "Environment");
-            Line(report, "Plugin", PluginInfo.Version + " | Unity " + Application.unityVersion + " | " + SystemInfo.graphicsDeviceType + " | " + SystemInfo.graphicsDeviceName);
+            Line(report, "Plugin", Plugin.Version + " | Unity " + Application.unityVersion + " | " + SystemInfo.graphicsDeviceType + " | " + SystemInfo.graphicsDeviceName);
             // Max with 0.0001 keeps the FPS calculation from dividing by zero on the first frame,
             // where smoothDeltaTime can be 0.
             Line(report, "Window", Screen.width + "x" + Screen.height + " " + Screen.fullScreenMode + " | frame " + Time.frameCount + " | " + (1f / Mathf.Max(Time.smoothDeltaTime, 0.0001f)).ToString("0") + " FPS");

@@ -459,7 +459,7 @@ namespace VoidCrewVRUIFix
 
         private void ApplyPlacement()
         {
-            PanelAnchor anchor = HeadAim.PanelFollowsHead ? PanelAnchor.Head : PanelAnchor.Room;
+            PanelAnchor anchor = HeadAim.PanelFollowsHead ? PanelAnchor.Head : PanelAnchor.GameCamera;
             Vector3 position;
             Matrix4x4 rotation = Matrix4x4.identity;
             if (anchor == PanelAnchor.Head)

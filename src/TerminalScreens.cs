@@ -70,9 +70,9 @@ namespace VoidCrewVRUIFix
         /// </summary>
         public static void PlacePanel(Vector3 cameraPosition, Quaternion cameraRotation)
         {
-            // Only a head-anchored panel follows the screen; any other anchor leaves the panel
-            // where the settings put it.
-            Transform screen = Settings.SnapUiToTerminalScreens.Value && Settings.Anchor.Value == PanelAnchor.Head
+            // Only a panel anchored to the game camera follows the screen; a head-anchored panel
+            // stays where the settings put it.
+            Transform screen = Settings.SnapUiToTerminalScreens.Value && Settings.Anchor.Value == PanelAnchor.GameCamera
                 ? CurrentScreen()
                 : null;
             if (screen == null)

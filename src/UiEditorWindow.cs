@@ -331,7 +331,7 @@ namespace VoidCrewVRUIFix
                 VrSettingsTab.AddToggle(_rows, _refreshers, "FOLLOWS YOUR HEAD",
                     "On: the UI screen stays in front of your eyes wherever you look. Off (default): it stays in front of the game camera, so you can look around it, and markers and pings line up with the world. With Aim With Your Head it follows your head while you play.",
                     () => Settings.Anchor.Value == PanelAnchor.Head,
-                    on => Settings.Anchor.Value = on ? PanelAnchor.Head : PanelAnchor.FrontOfCamera,
+                    on => Settings.Anchor.Value = on ? PanelAnchor.Head : PanelAnchor.GameCamera,
                     key + "FOLLOWS YOUR HEAD");
                 return;
             }

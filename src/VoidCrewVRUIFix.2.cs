@@ -779,7 +779,7 @@ namespace VoidCrewVRUIFix
             // A monitor picture that is switched on but has not been drawn for a while means the
             // compositing step is not reaching the game window.
             if (_pictureShown && Time.unscaledTime - _pictureOnAt > HealthCheckDelay
-                && Settings.DesktopView.Value == DesktopViewMode.Background
+                && Settings.DesktopView.Value == DesktopViewMode.PanelView
                 && _desktop.LastDrawnFrame < Time.frameCount - 120)
                 Log.WarnOnce("health-desktop", "The game window isn't showing the VR view ("
                     + (_desktop.Problem ?? "unknown reason") + "). Set 'Desktop View' to HeadsetMirror in the config as a workaround, and press F9 for a bug report.");
