@@ -1,0 +1,18 @@
+// Stand-in for BepInEx 5's BepInEx.PluginInfo: what the loader knows about a loaded plugin.
+namespace BepInEx
+{
+    public class PluginInfo
+    {
+        internal PluginInfo(BepInPlugin metadata, string typeName)
+        {
+            Metadata = metadata;
+            TypeName = typeName;
+        }
+
+        public BepInPlugin Metadata { get; }
+        public string TypeName { get; }
+        public BaseUnityPlugin Instance { get; internal set; }
+
+        public override string ToString() => Metadata.Name + " " + Metadata.Version;
+    }
+}
