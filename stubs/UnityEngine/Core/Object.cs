@@ -51,20 +51,12 @@ namespace UnityEngine
         public static bool operator !=(Object x, Object y) => !(x == y);
         public static implicit operator bool(Object exists) => !(exists is null) && exists.Alive;
 
-        public static void Destroy(Object obj) => Destroy(obj, 0f);
-
-        public static void Destroy(Object obj, float t)
+        public static void Destroy(Object obj)
         {
-            if (obj is null || !obj.Alive)
+            if (!(obj is null) && obj.Alive)
             {
-                return;
+                obj.MarkForDestroy();
             }
-            if (t > 0f)
-            {
-                EngineHost.DelayedDestroys.Add((obj, Time.time + t));
-                return;
-            }
-            obj.MarkForDestroy();
         }
 
         internal virtual void MarkForDestroy()
@@ -86,17 +78,12 @@ namespace UnityEngine
         public static void DontDestroyOnLoad(Object target)
         {
             GameObject go = target as GameObject ?? (target as Component)?.gameObject;
-            if (go is null)
+            if (go != null && go.transform.parent != null)
             {
-                target.KeepOnLoad = true;
+                Console.Error.WriteLine("DontDestroyOnLoad only works for root GameObjects or components on root GameObjects.");
                 return;
             }
-            Transform t = go.transform;
-            while (t.parent != null)
-            {
-                t = t.parent;
-            }
-            t.gameObject.KeepOnLoad = true;
+            (go ?? target).KeepOnLoad = true;
         }
 
         // Find*: live objects on active game objects (optionally inactive ones too), in creation order.
@@ -110,6 +97,7 @@ namespace UnityEngine
             Scan(typeof(T), includeInactive).Cast<T>().ToArray();
         public static Object[] FindObjectsOfType(Type type) => Scan(type, false).ToArray();
         public static Object FindObjectOfType(Type type) => Scan(type, false).FirstOrDefault();
+        public static T FindObjectOfType<T>() where T : Object => (T)FindObjectOfType(typeof(T));
     }
 
     public class ScriptableObject : Object
