@@ -13,9 +13,6 @@ namespace UnityEngine
         /// <summary>Distance between the eyes, metres.</summary>
         internal const float EyeSeparation = 0.064f;
 
-        private float? _aspect;
-        private Matrix4x4? _worldToCamera, _projection;
-
         public float fieldOfView { get; set; } = 60f;
         public float nearClipPlane { get; set; } = 0.3f;
         public float farClipPlane { get; set; } = 1000f;
@@ -28,23 +25,9 @@ namespace UnityEngine
         internal int pixelWidth => targetTexture != null ? targetTexture.width : Screen.width;
         internal int pixelHeight => targetTexture != null ? targetTexture.height : Screen.height;
 
-        public float aspect
-        {
-            get => _aspect ?? (float)pixelWidth / Mathf.Max(1, pixelHeight);
-            set => _aspect = value;
-        }
-
-        public Matrix4x4 worldToCameraMatrix
-        {
-            get => _worldToCamera ?? ViewOf(transform.position, transform.rotation);
-            set => _worldToCamera = value;
-        }
-
-        public Matrix4x4 projectionMatrix
-        {
-            get => _projection ?? Matrix4x4.Perspective(fieldOfView, aspect, nearClipPlane, farClipPlane);
-            set => _projection = value;
-        }
+        public float aspect => (float)pixelWidth / Mathf.Max(1, pixelHeight);
+        public Matrix4x4 worldToCameraMatrix => ViewOf(transform.position, transform.rotation);
+        public Matrix4x4 projectionMatrix => Matrix4x4.Perspective(fieldOfView, aspect, nearClipPlane, farClipPlane);
 
         public static Camera main => Live.OfType<Camera>().FirstOrDefault(c => c.Running && c.tag == "MainCamera");
 

@@ -4,6 +4,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using UnityEngine.Rendering;
 
 namespace UnityEngine
@@ -11,7 +12,6 @@ namespace UnityEngine
     public static class EngineHost
     {
         internal static readonly List<Object> PendingDestroys = new List<Object>();
-        internal static readonly List<(Object obj, float time)> DelayedDestroys = new List<(Object, float)>();
 
         /// <summary>Seconds per frame.</summary>
         public static float FrameTime { get; set; } = 1f / 90f;
@@ -85,14 +85,6 @@ namespace UnityEngine
             Coroutines.Resume(true);
 
             // 9. Destruction.
-            foreach ((Object obj, float time) d in DelayedDestroys.ToArray())
-            {
-                if (Time.time >= d.time)
-                {
-                    DelayedDestroys.Remove(d);
-                    Object.Destroy(d.obj);
-                }
-            }
             while (PendingDestroys.Count > 0)
             {
                 Object obj = PendingDestroys[0];
@@ -102,6 +94,22 @@ namespace UnityEngine
         }
 
         private static MonoBehaviour[] Behaviours() => Object.Live.OfType<MonoBehaviour>().ToArray();
+
+        /// <summary>Calls each handler of an engine event; one that throws is logged and the rest still run.</summary>
+        internal static void Raise(Delegate handlers, params object[] args)
+        {
+            foreach (Delegate d in handlers?.GetInvocationList() ?? Array.Empty<Delegate>())
+            {
+                try
+                {
+                    d.DynamicInvoke(args);
+                }
+                catch (TargetInvocationException e)
+                {
+                    LogException(e.InnerException ?? e, null, d.Method.Name);
+                }
+            }
+        }
 
         /// <summary>What Unity does with an exception thrown by a script: log it and carry on.</summary>
         internal static void LogException(Exception e, Object context, string where)

@@ -19,7 +19,7 @@ namespace UnityEngine
     {
         public static int width { get; private set; } = 1920;
         public static int height { get; private set; } = 1080;
-        public static FullScreenMode fullScreenMode { get; set; } = FullScreenMode.FullScreenWindow;
+        public static FullScreenMode fullScreenMode { get; private set; } = FullScreenMode.FullScreenWindow;
 
         public static void SetResolution(int width, int height, FullScreenMode fullscreenMode)
         {
@@ -38,8 +38,8 @@ namespace UnityEngine
         public static event UnityAction onBeforeRender;
         public static event Action quitting;
 
-        internal static void RaiseBeforeRender() => onBeforeRender?.Invoke();
-        internal static void RaiseQuitting() => quitting?.Invoke();
+        internal static void RaiseBeforeRender() => EngineHost.Raise(onBeforeRender);
+        internal static void RaiseQuitting() => EngineHost.Raise(quitting);
     }
 
     public static class Cursor

@@ -33,7 +33,18 @@ namespace UnityEngine
 
         public Transform transform => _transform;
         public string tag { get; set; } = "Untagged";
-        public Scene scene => KeepOnLoad ? SceneManager.DontDestroyScene : OwnScene;
+        public Scene scene
+        {
+            get
+            {
+                Transform root = _transform;
+                while (root.parent != null)
+                {
+                    root = root.parent;
+                }
+                return root.gameObject.KeepOnLoad ? SceneManager.DontDestroyScene : OwnScene;
+            }
+        }
         public bool activeSelf => _activeSelf;
         public bool activeInHierarchy => _activeSelf && (_transform.parent is null || _transform.parent.gameObject.activeInHierarchy);
 
@@ -119,15 +130,6 @@ namespace UnityEngine
             return default;
         }
 
-        internal override void MarkForDestroy()
-        {
-            base.MarkForDestroy();
-            foreach (Component c in Components)
-            {
-                c.DestroyPending = true;
-            }
-        }
-
         internal override void DestroyNow()
         {
             if (!Alive)
@@ -158,7 +160,7 @@ namespace UnityEngine
         public string tag { get => Owner.tag; set => Owner.tag = value; }
         internal override string GetName() => Owner != null ? Owner.name : base.GetName();
         internal override void SetName(string value) => Owner.name = value;
-        internal override bool InActiveScene() => Owner.activeInHierarchy;
+        internal override bool InActiveScene() => Owner != null && Owner.activeInHierarchy;
 
         public T GetComponent<T>() => Owner.GetComponent<T>();
         public Component GetComponent(Type type) => Owner.GetComponent(type);

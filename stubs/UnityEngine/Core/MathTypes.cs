@@ -40,18 +40,18 @@ namespace UnityEngine
 
     public struct Rect : IEquatable<Rect>
     {
-        private float _x, _y, _w, _h;
+        private readonly float _x, _y, _w, _h;
         public Rect(float x, float y, float width, float height) { _x = x; _y = y; _w = width; _h = height; }
         public static Rect MinMaxRect(float xmin, float ymin, float xmax, float ymax) => new Rect(xmin, ymin, xmax - xmin, ymax - ymin);
-        public float x { get => _x; set => _x = value; }
-        public float y { get => _y; set => _y = value; }
-        public float width { get => _w; set => _w = value; }
-        public float height { get => _h; set => _h = value; }
-        public float xMin { get => Math.Min(_x, _x + _w); set { float r = xMax; _x = value; _w = r - value; } }
-        public float yMin { get => Math.Min(_y, _y + _h); set { float t = yMax; _y = value; _h = t - value; } }
-        public float xMax { get => Math.Max(_x, _x + _w); set => _w = value - _x; }
-        public float yMax { get => Math.Max(_y, _y + _h); set => _h = value - _y; }
-        public Vector2 position { get => new Vector2(_x, _y); set { _x = value.x; _y = value.y; } }
+        public float x => _x;
+        public float y => _y;
+        public float width => _w;
+        public float height => _h;
+        public float xMin => Math.Min(_x, _x + _w);
+        public float yMin => Math.Min(_y, _y + _h);
+        public float xMax => Math.Max(_x, _x + _w);
+        public float yMax => Math.Max(_y, _y + _h);
+        public Vector2 position => new Vector2(_x, _y);
         public Vector2 center => new Vector2(_x + _w / 2f, _y + _h / 2f);
         public Vector2 size => new Vector2(_w, _h);
         public bool Contains(Vector2 point) => point.x >= xMin && point.x < xMax && point.y >= yMin && point.y < yMax;
@@ -110,26 +110,23 @@ namespace UnityEngine
 
     public struct Ray
     {
-        private Vector3 _origin, _direction;
+        private readonly Vector3 _origin, _direction;
         public Ray(Vector3 origin, Vector3 direction) { _origin = origin; _direction = direction.normalized; }
-        public Vector3 origin { get => _origin; set => _origin = value; }
-        public Vector3 direction { get => _direction; set => _direction = value.normalized; }
+        public Vector3 origin => _origin;
+        public Vector3 direction => _direction;
         public Vector3 GetPoint(float distance) => _origin + _direction * distance;
         public override string ToString() => $"Origin: {_origin}, Dir: {_direction}";
     }
 
     public struct Plane
     {
-        private Vector3 _normal;
-        private float _distance;
+        private readonly Vector3 _normal;
+        private readonly float _distance;
         public Plane(Vector3 inNormal, Vector3 inPoint)
         {
             _normal = inNormal.normalized;
             _distance = -Vector3.Dot(_normal, inPoint);
         }
-        public Vector3 normal { get => _normal; set => _normal = value; }
-        public float distance { get => _distance; set => _distance = value; }
-
         public bool Raycast(Ray ray, out float enter)
         {
             float vdot = Vector3.Dot(ray.direction, _normal);

@@ -42,7 +42,7 @@ namespace UnityEngine.SceneManagement
                 }
             }
             s_Active = new Scene(s_Handles++, sceneName);
-            sceneLoaded?.Invoke(s_Active, LoadSceneMode.Single);
+            EngineHost.Raise(sceneLoaded, s_Active, LoadSceneMode.Single);
         }
     }
 }

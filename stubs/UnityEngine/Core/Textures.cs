@@ -14,8 +14,8 @@ namespace UnityEngine
     {
         internal Color32[] GpuPixels;
 
-        public virtual int width { get; set; }
-        public virtual int height { get; set; }
+        public int width { get; private protected set; }
+        public int height { get; private protected set; }
         public FilterMode filterMode { get; set; } = FilterMode.Bilinear;
         public TextureWrapMode wrapMode { get; set; } = TextureWrapMode.Repeat;
 
@@ -37,16 +37,14 @@ namespace UnityEngine
 
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain, bool linear)
         {
-            base.width = width;
-            base.height = height;
+            this.width = width;
+            this.height = height;
             format = textureFormat;
             _cpu = new Color32[width * height];
             GpuPixels = new Color32[width * height];
         }
 
         internal TextureFormat format { get; }
-        public override int width { get => base.width; set => throw new NotSupportedException("Texture2D size is fixed"); }
-        public override int height { get => base.height; set => throw new NotSupportedException("Texture2D size is fixed"); }
 
         public static Texture2D whiteTexture
         {
@@ -122,7 +120,6 @@ namespace UnityEngine
 
     public sealed class RenderTexture : Texture
     {
-        private int _width, _height;
         private bool _created;
 
         public RenderTexture(int width, int height, int depth) : this(width, height, depth, RenderTextureFormat.Default) { }
@@ -130,8 +127,8 @@ namespace UnityEngine
 
         public RenderTexture(int width, int height, int depth, RenderTextureFormat format, RenderTextureReadWrite readWrite)
         {
-            _width = width;
-            _height = height;
+            this.width = width;
+            this.height = height;
             this.depth = depth;
             this.format = format;
             sRGB = readWrite == RenderTextureReadWrite.sRGB;
@@ -143,27 +140,25 @@ namespace UnityEngine
         }
 
         public static RenderTexture active { get; set; }
-        public override int width { get => _width; set => _width = value; }
-        public override int height { get => _height; set => _height = value; }
         internal int depth { get; }
         internal RenderTextureFormat format { get; }
         public bool sRGB { get; }
 
         public bool Create()
         {
-            if (!Alive || _width <= 0 || _height <= 0)
+            if (!Alive || width <= 0 || height <= 0)
             {
                 return false;
             }
-            if (GpuPixels == null || GpuPixels.Length != _width * _height)
+            if (GpuPixels == null || GpuPixels.Length != width * height)
             {
-                GpuPixels = new Color32[_width * _height];
+                GpuPixels = new Color32[width * height];
             }
             _created = true;
             return true;
         }
 
-        public bool IsCreated() => _created && GpuPixels != null && GpuPixels.Length == _width * _height;
+        public bool IsCreated() => _created && GpuPixels != null && GpuPixels.Length == width * height;
 
         public void Release()
         {
