@@ -131,18 +131,13 @@ namespace UnityEngine
             this.height = height;
             this.depth = depth;
             this.format = format;
-            sRGB = readWrite == RenderTextureReadWrite.sRGB;
         }
 
-        public RenderTexture(int width, int height, int depth, GraphicsFormat format) : this(width, height, depth, RenderTextureFormat.ARGB32)
-        {
-            sRGB = format == GraphicsFormat.R8G8B8A8_SRGB;
-        }
+        public RenderTexture(int width, int height, int depth, GraphicsFormat format) : this(width, height, depth, RenderTextureFormat.ARGB32) { }
 
         public static RenderTexture active { get; set; }
         internal int depth { get; }
         internal RenderTextureFormat format { get; }
-        public bool sRGB { get; }
 
         public bool Create()
         {

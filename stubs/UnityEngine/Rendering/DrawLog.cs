@@ -97,37 +97,34 @@ namespace UnityEngine.Rendering
     internal static class Pixels
     {
         /// <summary>The pixels of a texture (the window for null); writable for render textures and the window.</summary>
-        private static Color32[] Of(Texture texture, out int width, out int height, out bool srgb)
+        private static Color32[] Of(Texture texture, out int width, out int height)
         {
             if (texture is null)
             {
                 width = BackBuffer.Width;
                 height = BackBuffer.Height;
-                srgb = true;
                 return BackBuffer.Pixels;
             }
             width = texture.width;
             height = texture.height;
-            srgb = texture is RenderTexture rt ? rt.sRGB : texture is Texture2D;
             return texture.Pixels;
         }
 
         internal static void Clear(RenderTexture target, Color color)
         {
-            Color32[] pixels = Of(target, out _, out _, out bool srgb);
+            Color32[] pixels = Of(target, out _, out _);
             if (pixels == null)
             {
                 return;
             }
-            Color32 value = srgb ? new Color(Encode(color.r), Encode(color.g), Encode(color.b), color.a) : color;
-            Array.Fill(pixels, value);
+            Array.Fill(pixels, (Color32)color);
         }
 
         /// <summary>Nearest-neighbour copy: dest UV (u, v) reads source UV (u, v) * scale + offset, clamped.</summary>
         internal static void Blit(Texture source, RenderTexture dest, Vector2 scale, Vector2 offset)
         {
-            Color32[] from = Of(source, out int sw, out int sh, out bool fromSrgb);
-            Color32[] to = Of(dest, out int dw, out int dh, out bool toSrgb);
+            Color32[] from = Of(source, out int sw, out int sh);
+            Color32[] to = Of(dest, out int dw, out int dh);
             if (from == null || to == null || sw <= 0 || sh <= 0)
             {
                 return;
@@ -142,8 +139,7 @@ namespace UnityEngine.Rendering
                 for (int x = 0; x < dw; x++)
                 {
                     int sx = Mathf.Clamp((int)Math.Floor(((x + 0.5f) / dw * scale.x + offset.x) * sw), 0, sw - 1);
-                    Color32 c = from[sy * sw + sx];
-                    to[y * dw + x] = fromSrgb == toSrgb ? c : Convert(c, toSrgb);
+                    to[y * dw + x] = from[sy * sw + sx];
                 }
             }
         }
@@ -155,7 +151,7 @@ namespace UnityEngine.Rendering
             {
                 return null;
             }
-            Color32[] pixels = Of(texture, out _, out _, out _);
+            Color32[] pixels = Of(texture, out _, out _);
             if (pixels == null)
             {
                 return null;
@@ -169,18 +165,6 @@ namespace UnityEngine.Rendering
                 bytes[i * 4 + 3] = pixels[i].a;
             }
             return bytes;
-        }
-
-        private static float Encode(float linear) =>
-            linear <= 0.0031308f ? linear * 12.92f : 1.055f * (float)Math.Pow(linear, 1.0 / 2.4) - 0.055f;
-
-        private static float Decode(float srgb) =>
-            srgb <= 0.04045f ? srgb / 12.92f : (float)Math.Pow((srgb + 0.055f) / 1.055f, 2.4);
-
-        private static Color32 Convert(Color32 c, bool toSrgb)
-        {
-            Func<float, float> f = toSrgb ? (Func<float, float>)Encode : Decode;
-            return new Color(f(c.r / 255f), f(c.g / 255f), f(c.b / 255f), c.a / 255f);
         }
     }
 }
