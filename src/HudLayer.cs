@@ -299,6 +299,8 @@ namespace VoidCrewVRUIFix
             _placeholder = null;
             _clearMaterial = null;
             _quad = null;
+            // The layers outlive the runtime, so a rebuilt one looks the cut-out shader up again.
+            _clearLookupDone = false;
             // _texture and _hasCopy are reset, so a later Update builds the texture again from
             // scratch.
             _hasCopy = false;
