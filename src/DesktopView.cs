@@ -102,7 +102,12 @@ namespace VoidCrewVRUIFix
                         uv.width * _panel.width, uv.height * _panel.height), _layerMaterials[i]);
                 }
             }
-            LastDrawnFrame = Time.frameCount;
+            // A frame without the eye's image does not count as drawn, so the health check warns
+            // with the Problem.
+            if (Problem == null)
+            {
+                LastDrawnFrame = Time.frameCount;
+            }
         }
 
         public string Describe()
