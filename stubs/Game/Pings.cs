@@ -155,7 +155,7 @@ namespace UI.Ping
         public PingDefinition Asset { get; }
     }
 
-    /// <summary>The quick ping: pings what the camera looks at with <see cref="Definition"/>.</summary>
+    /// <summary>The quick ping: pings what the camera looks at, searching with its <see cref="Definition"/> (which it needs).</summary>
     public class PingAbility
     {
         public PingDefinition Definition;
@@ -166,13 +166,8 @@ namespace UI.Ping
         [MethodImpl(MethodImplOptions.NoInlining)]
         public PingComponent.PingTargetInfo GetPingInfo()
         {
-            Camera camera = Camera.main;
-            if (camera == null)
-            {
-                return null;
-            }
-            LastDirection = camera.transform.forward;
-            PingComponent item = PingComponent.Raycast(new Ray(camera.transform.position, LastDirection), out Vector3 point);
+            PingComponent item = Definition.GetTarget(out Vector3 point);
+            LastDirection = Definition.LastDirection;
             return item == null ? null : new PingComponent.PingTargetInfo
             {
                 Item = item,
@@ -204,9 +199,14 @@ namespace UI.Ping
         protected override void UnregisterCallbacksFromTarget() { }
     }
 
-    /// <summary>The wheel: a full-screen element over a dark full-screen background, with its options round the middle. Hidden until Display.</summary>
+    /// <summary>
+    /// The wheel: a full-screen element over a full-screen background, darkened by the wheel's style sheet, with its
+    /// options round the middle. Hidden until Display.
+    /// </summary>
     public class RadialSelectionMenuVE : VisualElement
     {
+        private static StyleSheet s_Sheet;
+
         public List<RadialOptionManipulator> manipulators = new List<RadialOptionManipulator>();
         public int selectedIndex;
 
@@ -214,8 +214,14 @@ namespace UI.Ping
         {
             name = "RadialSelectionMenu";
             style.display = DisplayStyle.None;
+            if (s_Sheet == null)
+            {
+                s_Sheet = ScriptableObject.CreateInstance<StyleSheet>();
+                s_Sheet.AddRule("radial-menu__background", s => s.backgroundColor = new Color(0f, 0f, 0f, 0.6f));
+            }
+            styleSheets.Add(s_Sheet);
             VisualElement background = new VisualElement { name = "Background" };
-            background.style.backgroundColor = new Color(0f, 0f, 0f, 0.6f);
+            background.AddToClassList("radial-menu__background");
             Add(background);
             for (int i = 0; i < options; i++)
             {

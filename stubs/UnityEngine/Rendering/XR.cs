@@ -1,7 +1,8 @@
 // Stand-in for Unity's XR (UnityEngine.XR: XRSettings, XRDisplaySubsystem, InputDevices, CommonUsages,
 // UnityEngine.SubsystemManager) and SRP core's XR passes (UnityEngine.Experimental.Rendering: XRPass, XRLayout,
 // XRSystem). The headset follows EngineHost: one display render pass with two eyes (texture array slices 0 and 1),
-// a head device with presence and rotation; HDRP gives each eye camera one multipass XRPass per eye.
+// a head device with presence and rotation; HDRP gives each eye camera one multipass XRPass per eye
+// (or one single-pass XRPass with both views, XRSettings.SinglePass).
 using System;
 using System.Collections.Generic;
 using UnityEngine.Rendering;
@@ -15,6 +16,8 @@ namespace UnityEngine.XR
     {
         /// <summary>Stand-in only: the per-eye size the headset asks for, before eyeTextureResolutionScale.</summary>
         public static Vector2Int DeviceEyeSize = new Vector2Int(1024, 1024);
+        /// <summary>Stand-in only: the headset draws both eyes in one pass (single-pass instanced), not a pass per eye.</summary>
+        public static bool SinglePass;
 
         public static bool isDeviceActive => EngineHost.XrDeviceActive;
         public static string loadedDeviceName => EngineHost.XrDeviceName;
@@ -227,11 +230,23 @@ namespace UnityEngine.Experimental.Rendering
                 for (int p = 0; p < display.GetRenderPassCount(); p++)
                 {
                     display.GetRenderPass(p, out XRDisplaySubsystem.XRRenderPass pass);
-                    for (int eye = 0; eye < pass.GetRenderParameterCount(); eye++)
+                    int eyes = pass.GetRenderParameterCount();
+                    var views = new Matrix4x4[eyes];
+                    var projections = new Matrix4x4[eyes];
+                    for (int eye = 0; eye < eyes; eye++)
                     {
                         pass.GetRenderParameter(camera, eye, out XRDisplaySubsystem.XRRenderParameter parameter);
-                        s_Layout.AddCamera(camera, new XRPass(s_Layout.GetActivePasses().Count, pass.renderTarget,
-                            parameter.textureArraySlice, new[] { parameter.view }, new[] { parameter.projection }));
+                        views[eye] = parameter.view;
+                        projections[eye] = parameter.projection;
+                        if (!XRSettings.SinglePass)
+                        {
+                            s_Layout.AddCamera(camera, new XRPass(s_Layout.GetActivePasses().Count, pass.renderTarget,
+                                parameter.textureArraySlice, new[] { parameter.view }, new[] { parameter.projection }));
+                        }
+                    }
+                    if (XRSettings.SinglePass)
+                    {
+                        s_Layout.AddCamera(camera, new XRPass(s_Layout.GetActivePasses().Count, pass.renderTarget, 0, views, projections));
                     }
                 }
             }

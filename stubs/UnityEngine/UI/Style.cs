@@ -1,7 +1,9 @@
 // Stand-in for Unity's UI Toolkit styles (UnityEngine.UIElements): the style value types with their conversions,
-// the inline style (IStyle) an element keeps, and the resolved style (IResolvedStyle) read back from it. There are
-// no style sheets: a resolved value is the inline value, or the property's initial value when none is set
-// (visibility is inherited from the parent, as in USS). StyleKeyword.Null or Initial removes an inline value.
+// the inline style (IStyle) an element keeps, style sheets of class rules, and the resolved style (IResolvedStyle)
+// read back from them. A resolved value is the inline value, else the last matching class rule of the sheets on
+// the element and its ancestors (nearest first), else the property's initial value (visibility is inherited from
+// the parent, as in USS). StyleKeyword.Null or Initial removes an inline value; other keywords override sheets.
+// Stand-in only: a StyleSheet's rules are added with AddRule (the real one is imported from a .uss file).
 using System;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
@@ -159,6 +161,8 @@ namespace UnityEngine.UIElements
             else _values[name] = value;
         }
 
+        internal bool Has(string name) => _values.ContainsKey(name);
+
         /// <summary>The inline value of a property when one is set as a value (not a keyword).</summary>
         internal bool TryGet<T>(string name, out T value) where T : struct, IStyleValue
         {
@@ -214,6 +218,31 @@ namespace UnityEngine.UIElements
         public StyleEnum<WhiteSpace> whiteSpace { get => Get<StyleEnum<WhiteSpace>>(StyleKeyword.Null); set => Set(value); }
     }
 
+    public class StyleSheet : ScriptableObject
+    {
+        internal readonly List<(string className, InlineStyle values)> Rules = new List<(string, InlineStyle)>();
+
+        /// <summary>Stand-in only: adds the rule <c>.className { ... }</c>, whose values <paramref name="declare"/> sets.</summary>
+        public void AddRule(string className, Action<IStyle> declare)
+        {
+            var values = new InlineStyle();
+            declare(values);
+            Rules.Add((className, values));
+        }
+    }
+
+    /// <summary>The style sheets added to an element; they apply to it and its descendants.</summary>
+    public struct VisualElementStyleSheetSet
+    {
+        private readonly VisualElement _owner;
+        internal VisualElementStyleSheetSet(VisualElement owner) { _owner = owner; }
+
+        public void Add(StyleSheet styleSheet)
+        {
+            if (!_owner.Sheets.Contains(styleSheet)) _owner.Sheets.Add(styleSheet);
+        }
+    }
+
     public interface IResolvedStyle
     {
         DisplayStyle display { get; }
@@ -231,22 +260,42 @@ namespace UnityEngine.UIElements
         Color borderBottomColor { get; }
     }
 
-    /// <summary>The computed style of an element: inline values over the initial ones.</summary>
+    /// <summary>The computed style of an element: inline values over the style sheets' over the initial ones.</summary>
     internal sealed class ResolvedStyle : IResolvedStyle
     {
         private readonly VisualElement _element;
         internal ResolvedStyle(VisualElement element) { _element = element; }
-        private InlineStyle S => _element.Inline;
 
-        private float F(string name, float initial) => S.TryGet(name, out StyleFloat v) ? v.value : initial;
-        private Color C(string name) => S.TryGet(name, out StyleColor v) ? v.value : Color.clear;
+        internal bool TryGet<T>(string name, out T value) where T : struct, IStyleValue
+        {
+            if (_element.Inline.Has(name)) return _element.Inline.TryGet(name, out value);
+            for (VisualElement e = _element; e != null; e = e.hierarchy.parent)
+            {
+                for (int i = e.Sheets.Count - 1; i >= 0; i--)
+                {
+                    var rules = e.Sheets[i].Rules;
+                    for (int r = rules.Count - 1; r >= 0; r--)
+                    {
+                        if (_element.ClassListContains(rules[r].className) && rules[r].values.Has(name))
+                        {
+                            return rules[r].values.TryGet(name, out value);
+                        }
+                    }
+                }
+            }
+            value = default;
+            return false;
+        }
 
-        public DisplayStyle display => S.TryGet("display", out StyleEnum<DisplayStyle> v) ? v.value : DisplayStyle.Flex;
-        public Visibility visibility => S.TryGet("visibility", out StyleEnum<Visibility> v) ? v.value
+        private float F(string name, float initial) => TryGet(name, out StyleFloat v) ? v.value : initial;
+        private Color C(string name) => TryGet(name, out StyleColor v) ? v.value : Color.clear;
+
+        public DisplayStyle display => TryGet("display", out StyleEnum<DisplayStyle> v) ? v.value : DisplayStyle.Flex;
+        public Visibility visibility => TryGet("visibility", out StyleEnum<Visibility> v) ? v.value
             : _element.hierarchy.parent?.resolvedStyle.visibility ?? Visibility.Visible;
         public float opacity => F("opacity", 1f);
         public Color backgroundColor => C("backgroundColor");
-        public Background backgroundImage => S.TryGet("backgroundImage", out StyleBackground v) ? v.value : default;
+        public Background backgroundImage => TryGet("backgroundImage", out StyleBackground v) ? v.value : default;
         public float borderLeftWidth => F("borderLeftWidth", 0f);
         public float borderTopWidth => F("borderTopWidth", 0f);
         public float borderRightWidth => F("borderRightWidth", 0f);

@@ -93,12 +93,14 @@ namespace UnityEngine.UIElements
         private VisualElement _parent, _logicalParent;
         private ResolvedStyle _resolved;
         internal readonly InlineStyle Inline = new InlineStyle();
+        internal readonly List<StyleSheet> Sheets = new List<StyleSheet>();
         internal Panel OwnPanel;
 
         public string name { get; set; } = "";
         public PickingMode pickingMode { get; set; }
         public IStyle style => Inline;
         public IResolvedStyle resolvedStyle => _resolved ?? (_resolved = new ResolvedStyle(this));
+        public VisualElementStyleSheetSet styleSheets => new VisualElementStyleSheetSet(this);
 
         /// <summary>The logical parent: for an element added to a ScrollView, the ScrollView, not its content container.</summary>
         public VisualElement parent => _logicalParent;
