@@ -12,13 +12,6 @@ namespace VoidCrewVRUIFix.Tests
     /// <summary>The VR mouse pointer (CursorOverlay) and the camera canvases moved onto the panel (CanvasMover).</summary>
     public class CursorTests
     {
-        private static void StartVr()
-        {
-            EngineHost.XrDeviceName = "OpenVR Display";
-            EngineHost.XrDeviceActive = true;
-            EngineHost.RunFrames(3);
-        }
-
         private static void MoveMouse(float x, float y)
         {
             using (StateEvent.From(Mouse.current, out InputEventPtr e))
@@ -120,7 +113,7 @@ namespace VoidCrewVRUIFix.Tests
         {
             Host.Start(vr: false);
             Canvas hud = CameraCanvas("HUD", Host.Camera);
-            StartVr();
+            Host.StartVr();
             Assert.Equal(RenderMode.ScreenSpaceOverlay, hud.renderMode);
             Host.Press(Key.F9);
             Assert.Contains("Canvases moved to panel: 1", Host.Log);
@@ -141,12 +134,12 @@ namespace VoidCrewVRUIFix.Tests
             feed.targetTexture = new RenderTexture(64, 64, 0);
             Canvas screen = CameraCanvas("Feed screen", feed);
             Settings.MoveCameraCanvasesToPanel.Value = false;
-            StartVr();
+            Host.StartVr();
             Assert.Equal(RenderMode.ScreenSpaceCamera, hud.renderMode);
 
             // The next scans, every 1.5 seconds, take it once the setting is on.
             Settings.MoveCameraCanvasesToPanel.Value = true;
-            MonitorTests.Wait(2f);
+            Host.RunSeconds(2f);
             Assert.Equal(RenderMode.ScreenSpaceOverlay, hud.renderMode);
             // A canvas in front of a camera that renders into a texture is not in front of the player's view.
             Assert.Equal(RenderMode.ScreenSpaceCamera, screen.renderMode);

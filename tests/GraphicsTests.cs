@@ -19,13 +19,6 @@ namespace VoidCrewVRUIFix.Tests
         // Maintenance runs twice a second, every 45 frames.
         private const int Maintenance = 50;
 
-        /// <summary>Starts the game and the plugin; a small game window keeps the many frames quick.</summary>
-        private static void Start(bool vr = true)
-        {
-            Host.Start(vr: vr);
-            Screen.SetResolution(320, 180, FullScreenMode.FullScreenWindow);
-        }
-
         public void Dispose()
         {
             HDDynamicResolutionPlatformCapabilities.DLSSDetected = false;
@@ -83,17 +76,11 @@ namespace VoidCrewVRUIFix.Tests
             field.SetValue(asset, settings);
         }
 
-        private static void StartVr()
-        {
-            EngineHost.XrDeviceName = "OpenVR Display";
-            EngineHost.XrDeviceActive = true;
-            EngineHost.RunFrames(3);
-        }
 
         [Fact]
         public void UnderUuvrTheUpscalingOptionsFollowTheFixesSettings()
         {
-            Start();
+            Host.Start();
             HDDynamicResolutionPlatformCapabilities.DLSSDetected = true;
             Assert.Equal(new[] { "None", "DLSS" }, Upscalers());
 
@@ -105,7 +92,7 @@ namespace VoidCrewVRUIFix.Tests
         [Fact]
         public void DlssSeesEyeNumbersWhenAnotherCameraIsDrawnFirstAndTheF9ReportSaysSo()
         {
-            Start();
+            Host.Start();
             HeadsetCamera("Sky Camera", -1f);
             UseDlss();
             EngineHost.RunFrame();
@@ -122,7 +109,7 @@ namespace VoidCrewVRUIFix.Tests
         [Fact]
         public void APassGetsItsOwnNumberBackWhenDlssThrows()
         {
-            Start();
+            Host.Start();
             HeadsetCamera("Sky Camera", -1f);
             UseDlss();
             int before = DlssEyes.RenumberedPasses;
@@ -145,7 +132,7 @@ namespace VoidCrewVRUIFix.Tests
         [Fact]
         public void MatchingAndSinglePassPassesAreLeftAlone()
         {
-            Start();
+            Host.Start();
             UseDlss();
             int before = DlssEyes.RenumberedPasses;
             EngineHost.RunFrame();
@@ -161,7 +148,7 @@ namespace VoidCrewVRUIFix.Tests
         [Fact]
         public void DlssIsTurnedOffOnEveryOtherCameraAndLoggedOnce()
         {
-            Start();
+            Host.Start();
             UseDlss();
             string name = "Scope Camera " + Guid.NewGuid().ToString("N");
             Camera scope = HeadsetCamera(name, 1f);
@@ -180,7 +167,7 @@ namespace VoidCrewVRUIFix.Tests
         [Fact]
         public void DisableDlssTurnsItOffOnThePlayerCameraToo()
         {
-            Start();
+            Host.Start();
             UseDlss();
             Settings.DisableDlss.Value = true;
             EngineHost.RunFrames(Maintenance);
@@ -190,10 +177,10 @@ namespace VoidCrewVRUIFix.Tests
         [Fact]
         public void MonitorVSyncAndFrameLimitAreOffInVrAndTheGamesComeBackWhenVrStops()
         {
-            Start(vr: false);
+            Host.Start(vr: false);
             QualitySettings.vSyncCount = 1;
             Application.targetFrameRate = 72;
-            StartVr();
+            Host.StartVr();
             Assert.Equal(0, QualitySettings.vSyncCount);
             Assert.Equal(-1, Application.targetFrameRate);
 
@@ -207,10 +194,10 @@ namespace VoidCrewVRUIFix.Tests
         [Fact]
         public void DisplaySettingsTheGameAppliesAgainAreTurnedOffAgainAndGivenBackWhenTheSettingGoesOff()
         {
-            Start(vr: false);
+            Host.Start(vr: false);
             QualitySettings.vSyncCount = 1;
             Application.targetFrameRate = 72;
-            StartVr();
+            Host.StartVr();
             QualitySettings.vSyncCount = 2;
             Application.targetFrameRate = 60;
             EngineHost.RunFrames(Maintenance);
@@ -226,7 +213,7 @@ namespace VoidCrewVRUIFix.Tests
         [Fact]
         public void TheHiddenAreaMaskIsTurnedOnWhenFoundOff()
         {
-            Start();
+            Host.Start();
             SetXr(mask: false);
             EngineHost.RunFrames(Maintenance);
             Assert.True(Xr.occlusionMesh);
@@ -235,7 +222,7 @@ namespace VoidCrewVRUIFix.Tests
         [Fact]
         public void CameraJitterFollowsDlssForNinetyFramesAndJitterThatWasOnStaysOn()
         {
-            Start();
+            Host.Start();
             SetXr(jitter: false);
             UseDlss();
             EngineHost.RunFrames(Maintenance);

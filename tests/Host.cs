@@ -71,10 +71,24 @@ namespace VoidCrewVRUIFix.Tests
             _plugin = (Plugin)Chainloader.LoadPlugin(typeof(Plugin));
             if (vr)
             {
-                EngineHost.XrDeviceName = "OpenVR Display";
-                EngineHost.XrDeviceActive = true;
-                EngineHost.RunFrames(3);
+                StartVr();
             }
+        }
+
+        /// <summary>Puts the headset on: SteamVR's XR device is active, and a few frames run.</summary>
+        public static void StartVr()
+        {
+            EngineHost.XrDeviceName = "OpenVR Display";
+            EngineHost.XrDeviceActive = true;
+            EngineHost.RunFrames(3);
+        }
+
+        /// <summary>Writes the plugin's settings file into a game folder, as the player would have left it.</summary>
+        public static void WriteConfig(string game, string text)
+        {
+            string folder = Path.Combine(game, "BepInEx", "config");
+            Directory.CreateDirectory(folder);
+            File.WriteAllText(Path.Combine(folder, Plugin.Guid + ".cfg"), text);
         }
 
         /// <summary>Ends the current start as a game quit would: the plugin, its runtime and its patches go.</summary>
@@ -91,6 +105,21 @@ namespace VoidCrewVRUIFix.Tests
             }
             EngineHost.RunFrame();
             new Harmony(Plugin.Guid).UnpatchAll(Plugin.Guid);
+        }
+
+        /// <summary>Runs the frames of <paramref name="seconds"/> of game time, a quarter of a second each.</summary>
+        public static void RunSeconds(float seconds)
+        {
+            float frameTime = EngineHost.FrameTime;
+            EngineHost.FrameTime = 0.25f;
+            try
+            {
+                EngineHost.RunFrames(Mathf.CeilToInt(seconds / 0.25f));
+            }
+            finally
+            {
+                EngineHost.FrameTime = frameTime;
+            }
         }
 
         /// <summary>Presses a key and lets it go, a frame each, as the Input System receives it.</summary>

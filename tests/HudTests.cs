@@ -22,15 +22,10 @@ namespace VoidCrewVRUIFix.Tests
         private static readonly Color32 Red = new Color32(255, 80, 70, 255);
         private static readonly Color32 White = new Color32(240, 240, 240, 255);
 
-        /// <summary>Starts with the monitor picture off (it costs a window-sized blit a frame) and the given settings.</summary>
+        /// <summary>Starts with the given settings.</summary>
         private static void Start(string settings = "")
         {
-            Host.Start(game =>
-            {
-                string folder = Path.Combine(game, "BepInEx", "config");
-                Directory.CreateDirectory(folder);
-                File.WriteAllText(Path.Combine(folder, Plugin.Guid + ".cfg"), "[Fixes]\nDesktop View On = false\n" + settings);
-            });
+            Host.Start(game => Host.WriteConfig(game, settings));
         }
 
         /// <summary>The game's HUD hosts and turret screen, optionally with the player at a turret, found by the layers.</summary>

@@ -32,20 +32,6 @@ namespace VoidCrewVRUIFix.Tests
         private static void Near(Vector3 expected, Vector3 actual, float tolerance = 0.01f) =>
             Assert.True((expected - actual).magnitude < tolerance, $"expected {expected:F3}, got {actual:F3}");
 
-        /// <summary>Runs the frames of <paramref name="seconds"/> of game time, a quarter of a second each.</summary>
-        private static void RunSeconds(float seconds)
-        {
-            EngineHost.FrameTime = 0.25f;
-            try
-            {
-                EngineHost.RunFrames(Mathf.CeilToInt(seconds / 0.25f));
-            }
-            finally
-            {
-                EngineHost.FrameTime = 1f / 90f;
-            }
-        }
-
         private static void MoveMouse(Vector2 delta)
         {
             using (StateEvent.From(Mouse.current, out InputEventPtr e))
@@ -137,7 +123,7 @@ namespace VoidCrewVRUIFix.Tests
             LocalPlayer.I.EnterTurret(chair);
             EngineHost.HeadRotation = Quaternion.Euler(0f, 30f, 0f);
             // The crosshair layer looks for the turret screen once a second; it sits 1° up from the view.
-            RunSeconds(1f);
+            Host.RunSeconds(1f);
             Near(Quaternion.Euler(-1f, 30f, 0f) * Vector3.forward, pivot.forward);
             Assert.True(TurretAim.Steering);
 
@@ -176,7 +162,7 @@ namespace VoidCrewVRUIFix.Tests
             Assert.Equal(0f, backdrop.resolvedStyle.backgroundColor.a);
 
             EngineHost.HeadRotation = Quaternion.Euler(0f, 30f, 0f);
-            RunSeconds(0.25f);
+            Host.RunSeconds(0.25f);
             Assert.True(menu.RadialMenu.manipulators[0].Enabled);
             menu.Close();
             Assert.Same(target, menu.SentPing.Item);
@@ -212,7 +198,7 @@ namespace VoidCrewVRUIFix.Tests
             var shipTerminal = GameScene.BuildShipTerminal(new Vector3(0f, 0.1f, 1f), Quaternion.identity);
             shipTerminal.Enter();
             terminal.Enter();
-            RunSeconds(1f);
+            Host.RunSeconds(1f);
 
             Assert.Same(terminal.transform, terminal.worldSpaceUI.transform.parent);
             Assert.Equal("WorldUiPanel", shipTerminal.GetComponentInChildren<CG.Client.UI.Terminals.WorldSpaceUI>().transform.parent.name);
@@ -231,7 +217,7 @@ namespace VoidCrewVRUIFix.Tests
             Settings.Anchor.Value = PanelAnchor.Head;
             var terminal = GameScene.BuildTerminal(new Vector3(0f, 0.1f, 1f), Quaternion.identity);
             terminal.Enter();
-            RunSeconds(1f);
+            Host.RunSeconds(1f);
             Assert.False(PanelLayout.OnTerminalScreen);
 
             // The window's centre shows 0.1/1.2 below ahead, which meets the screen 0.183 m below its centre:

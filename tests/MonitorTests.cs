@@ -34,21 +34,6 @@ namespace VoidCrewVRUIFix.Tests
             Near(expected.height, actual.height);
         }
 
-        /// <summary>Runs the engine for a while, a quarter second a frame.</summary>
-        internal static void Wait(float seconds)
-        {
-            float frameTime = EngineHost.FrameTime;
-            EngineHost.FrameTime = 0.25f;
-            try
-            {
-                EngineHost.RunFrames(Mathf.CeilToInt(seconds / 0.25f));
-            }
-            finally
-            {
-                EngineHost.FrameTime = frameTime;
-            }
-        }
-
         private static DrawCall EyeBlit => WindowDraws.Single(c => c.Kind == DrawKind.Blit);
 
         [Fact]
@@ -147,7 +132,7 @@ namespace VoidCrewVRUIFix.Tests
 
             // Taken off for two seconds, the picture comes back until the headset is worn again.
             EngineHost.HeadsetWorn = false;
-            Wait(2.5f);
+            Host.RunSeconds(2.5f);
             Assert.NotEmpty(WindowDraws);
             EngineHost.HeadsetWorn = true;
             EngineHost.RunFrame();
@@ -171,7 +156,7 @@ namespace VoidCrewVRUIFix.Tests
             Host.Start();
             GameScene.BuildHud<ShipInfoHUD>();
             // The layer looks for its source at most once a second.
-            Wait(1.5f);
+            Host.RunSeconds(1.5f);
 
             HudLayer layer = HudLayers.ShipStatus;
             Assert.True(layer.Extracting);

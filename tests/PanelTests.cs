@@ -17,11 +17,7 @@ namespace VoidCrewVRUIFix.Tests
         private static void Start(string config = "", bool vr = true)
         {
             SteamVrHost.HeadTracked = false;
-            Host.Start(game =>
-            {
-                Directory.CreateDirectory(Path.GetDirectoryName(Host.ConfigPath));
-                File.WriteAllText(Host.ConfigPath, config + "\n[Debug]\nSettings Version = 4\n");
-            }, vr);
+            Host.Start(game => Host.WriteConfig(game, config + "\n[Debug]\nSettings Version = 4\n"), vr);
         }
 
         /// <summary>Puts the headset on (VR starts) with this graphics device and XR device.</summary>

@@ -7,13 +7,6 @@ namespace VoidCrewVRUIFix.Tests
 {
     public class StartupTests
     {
-        private static void WriteConfig(string game, string text)
-        {
-            string folder = Path.Combine(game, "BepInEx", "config");
-            Directory.CreateDirectory(folder);
-            File.WriteAllText(Path.Combine(folder, Plugin.Guid + ".cfg"), text);
-        }
-
         [Fact]
         public void FirstStartWritesDefaultsAndASecondStartReadsTheFileBack()
         {
@@ -27,7 +20,7 @@ namespace VoidCrewVRUIFix.Tests
             Assert.Contains("is running.", Host.Log);
             Assert.NotNull(Host.Runtime);
 
-            Host.Start(game => WriteConfig(game, saved.Replace("Distance = 1.2", "Distance = 2.5")));
+            Host.Start(game => Host.WriteConfig(game, saved.Replace("Distance = 1.2", "Distance = 2.5")));
             Assert.Equal(2.5f, Settings.PanelDistance.Value);
             Assert.Contains("at 2.5 m", Host.Log);
         }
@@ -35,7 +28,7 @@ namespace VoidCrewVRUIFix.Tests
         [Fact]
         public void TurnedOffInItsConfigItStopsBeforeAnythingIsPatched()
         {
-            Host.Start(game => WriteConfig(game, "[General]\nEnabled = false\n"));
+            Host.Start(game => Host.WriteConfig(game, "[General]\nEnabled = false\n"));
             Assert.Contains("is turned off in its config", Host.Log);
             Assert.DoesNotContain("Patched", Host.Log);
             Assert.Null(Host.Runtime);
@@ -45,7 +38,7 @@ namespace VoidCrewVRUIFix.Tests
         [Fact]
         public void OlderSettingsAreMigratedAndRemovedSettingsTakenOffTheFile()
         {
-            Host.Start(game => WriteConfig(game,
+            Host.Start(game => Host.WriteConfig(game,
                 "[UI Panel]\nMenu Backdrop Opacity = 0.5\n\n[Fixes]\nShow VR View On Desktop = true\n\n[Debug]\nSettings Version = 1\n"));
             Assert.Equal(0f, Settings.MenuBackdropOpacity.Value);
             string saved = File.ReadAllText(Host.ConfigPath);

@@ -20,20 +20,6 @@ namespace VoidCrewVRUIFix.Tests
 
         private static ModConfiguration Uuvr => ModConfiguration.Instance;
 
-        /// <summary>Starts the game and the plugin; a small game window keeps the many frames quick.</summary>
-        private static void Start(System.Action<string> prepare = null, bool vr = true)
-        {
-            Host.Start(prepare, vr);
-            Screen.SetResolution(320, 180, FullScreenMode.FullScreenWindow);
-        }
-
-        private static void WriteConfig(string game, string text)
-        {
-            string folder = Path.Combine(game, "BepInEx", "config");
-            Directory.CreateDirectory(folder);
-            File.WriteAllText(Path.Combine(folder, Plugin.Guid + ".cfg"), text);
-        }
-
         /// <summary>UUVR's preferred VR API before the plugin loads (UUVR's own default is OpenXr).</summary>
         private static void PreferOpenXr()
         {
@@ -55,15 +41,15 @@ namespace VoidCrewVRUIFix.Tests
         [Fact]
         public void TheFirstStartSwitchesUuvrToOpenVrAndLaterStartsLeaveItAlone()
         {
-            Start(game => PreferOpenXr());
+            Host.Start(game => PreferOpenXr());
             Assert.Equal(Api.OpenVr, Uuvr.PreferredVrApi.Value);
             Assert.Contains("Changed UUVR's 'Preferred VR API' setting to OpenVr.", Host.Log);
             Assert.Contains("First start with the plugin: UUVR now uses OpenVR", Host.Log);
 
             string saved = File.ReadAllText(Host.ConfigPath);
-            Start(game =>
+            Host.Start(game =>
             {
-                WriteConfig(game, saved);
+                Host.WriteConfig(game, saved);
                 PreferOpenXr();
             });
             Assert.Equal(Api.OpenXr, Uuvr.PreferredVrApi.Value);
@@ -73,10 +59,10 @@ namespace VoidCrewVRUIFix.Tests
         [Fact]
         public void UuvrsUiManagerIsTurnedOffAtItsStartOrByTheScanTheSettingAsksForOnce()
         {
-            Start();
+            Host.Start();
             Assert.Contains(Resources.FindObjectsOfTypeAll<VrUiManager>(), m => !m.gameObject.activeSelf);
 
-            Start(game => WriteConfig(game, "[Fixes]\nDisable UUVR UI = false\n"));
+            Host.Start(game => Host.WriteConfig(game, "[Fixes]\nDisable UUVR UI = false\n"));
             VrUiManager manager = Object.FindObjectOfType<VrUiManager>();
             Assert.True(manager.gameObject.activeSelf);
             int before = UuvrCompat.DisabledUiManagers;
@@ -89,14 +75,14 @@ namespace VoidCrewVRUIFix.Tests
         [Fact]
         public void TheHelperCameraIsDisabledInRelativeTransformTrackingOnlyAndTheSettingAsksForAScan()
         {
-            Start(game => WriteConfig(game, "[Fixes]\nDisable UUVR Helper Cameras = false\n"));
+            Host.Start(game => Host.WriteConfig(game, "[Fixes]\nDisable UUVR Helper Cameras = false\n"));
             Assert.True(Helper().enabled);
             Settings.DisableUuvrHelperCameras.Value = true;
             EngineHost.RunFrames(Maintenance);
             Assert.False(Helper().enabled);
             Assert.Contains("Disabled UUVR's tracking helper camera for 'Main Camera'.", Host.Log);
 
-            Start(vr: false);
+            Host.Start(vr: false);
             Uuvr.CameraTracking.Value = Tracking.Absolute;
             try
             {
@@ -113,7 +99,7 @@ namespace VoidCrewVRUIFix.Tests
         [Fact]
         public void TheHelperCameraGivesTheHeadAndViewRotationAndAlignToHorizonTheCamerasTilt()
         {
-            Start();
+            Host.Start();
             Quaternion head = Quaternion.Euler(-20f, 30f, 0f);
             Host.Camera.transform.rotation = Quaternion.Euler(30f, 90f, 0f);
             EngineHost.HeadRotation = head;
@@ -144,7 +130,7 @@ namespace VoidCrewVRUIFix.Tests
         [Fact]
         public void TheVrTabsUuvrRowsToggleVrAndChangeUuvrsSettings()
         {
-            Start();
+            Host.Start();
             SettingsUIPanel menu = GameScene.BuildSettingsMenu();
             menu.OnInitialize();
             VisualElement root = menu.GetComponent<UIDocument>().rootVisualElement;

@@ -41,7 +41,6 @@ namespace VoidCrewVRUIFix.Tests
             Directory.CreateDirectory(_folder);
             string compositor = Path.Combine(_folder, "vrcompositor");
             File.Copy("/bin/sleep", compositor);
-            File.SetUnixFileMode(compositor, UnixFileMode.UserRead | UnixFileMode.UserExecute);
             _compositor = Process.Start(compositor, "60");
 
             User32Host.Reset();
@@ -49,11 +48,7 @@ namespace VoidCrewVRUIFix.Tests
             User32Host.SetWindow(VrView, (uint)_compositor.Id, 2000, 100, 3000, 700, 2008, 130, 2992, 692);
             User32Host.SetWindow(Other, (uint)Environment.ProcessId, 0, 0, 800, 600, 0, 0, 800, 600);
             User32Host.SetForegroundWindow(GameWindow);
-            Host.Start(game =>
-            {
-                Directory.CreateDirectory(Path.Combine(game, "BepInEx", "config"));
-                File.WriteAllText(Path.Combine(game, "BepInEx", "config", Plugin.Guid + ".cfg"), "[Testing]\nControl From VR View = true\n");
-            });
+            Host.Start(game => Host.WriteConfig(game, "[Testing]\nControl From VR View = true\n"));
             // A small game window keeps the frames quick.
             Screen.SetResolution(320, 180, FullScreenMode.FullScreenWindow);
             Cursor.lockState = CursorLockMode.None;

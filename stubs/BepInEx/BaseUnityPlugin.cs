@@ -17,16 +17,14 @@ namespace BepInEx
                 ?? throw new InvalidOperationException(GetType().FullName + " has no BepInPlugin attribute.");
             if (!Chainloader.PluginInfos.TryGetValue(metadata.GUID, out PluginInfo info) || info.Instance != null)
             {
-                info = new PluginInfo(metadata, GetType().FullName);
+                info = new PluginInfo(metadata);
                 Chainloader.PluginInfos[metadata.GUID] = info;
             }
             info.Instance = this;
-            Info = info;
             Logger = BepInEx.Logging.Logger.CreateLogSource(metadata.Name);
             Config = new ConfigFile(Path.Combine(Paths.ConfigPath, metadata.GUID + ".cfg"), false, metadata);
         }
 
-        public PluginInfo Info { get; }
         protected ManualLogSource Logger { get; }
         public ConfigFile Config { get; }
     }

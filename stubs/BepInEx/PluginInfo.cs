@@ -3,14 +3,12 @@ namespace BepInEx
 {
     public class PluginInfo
     {
-        internal PluginInfo(BepInPlugin metadata, string typeName)
+        internal PluginInfo(BepInPlugin metadata)
         {
             Metadata = metadata;
-            TypeName = typeName;
         }
 
         public BepInPlugin Metadata { get; }
-        public string TypeName { get; }
         public BaseUnityPlugin Instance { get; internal set; }
 
         public override string ToString() => Metadata.Name + " " + Metadata.Version;

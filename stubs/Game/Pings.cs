@@ -181,7 +181,6 @@ namespace UI.Ping
     public class RadialOptionManipulator : Manipulator
     {
         public bool Enabled;
-        public bool Highlighted;
 
         public void SetActive(bool active)
         {
@@ -191,7 +190,6 @@ namespace UI.Ping
 
         public void Highlight(bool highlight)
         {
-            Highlighted = highlight;
             target?.EnableInClassList("radial-option--highlighted", highlight);
         }
 

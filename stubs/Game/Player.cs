@@ -75,16 +75,6 @@ namespace CG.Game.Player
                 CinemachineBrainUpdater.Instance.LiveView = chair.Turret.ActiveOutsideElementCollection.Scope.ControlFeedCamera.transform;
             }
         }
-
-        public void ExitTurret()
-        {
-            TurretAbility = null;
-            InteractionState.ActiveModes &= ~InteractionModes.ControllingTurret;
-            if (CinemachineBrainUpdater.Instance != null)
-            {
-                CinemachineBrainUpdater.Instance.LiveView = null;
-            }
-        }
     }
 }
 
@@ -93,7 +83,6 @@ namespace CG.Client.Player
     [Flags]
     public enum InteractionModes
     {
-        None = 0,
         ControllingTurret = 1,
         ShipThirdPerson = 2,
         UsingPeriscope = 4

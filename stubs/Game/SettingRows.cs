@@ -24,11 +24,12 @@ namespace UI
         public readonly ViewEvent<VisualElement, IPanel> VEUpdatedInPanel = new ViewEvent<VisualElement, IPanel>();
     }
 
+    /// <summary>Nothing subscribes to it here, so publishing does nothing.</summary>
     public class ViewEvent<T1, T2>
     {
-        public event Action<T1, T2> Published;
-
-        public void Publish(T1 first, T2 second) => Published?.Invoke(first, second);
+        public void Publish(T1 first, T2 second)
+        {
+        }
     }
 }
 
@@ -103,15 +104,12 @@ namespace UI.Settings
         {
             Min = min;
             Max = max;
-            Persistent = persistent;
             Value = Clamp(value);
         }
 
         public T Value { get; private set; }
         public T Min { get; }
         public T Max { get; }
-        /// <summary>Whether the game saves it with its own settings.</summary>
-        public bool Persistent { get; }
 
         public event Action<T> OnValueChanged;
 
@@ -149,13 +147,11 @@ namespace UI.Settings
         {
             Options = options;
             Index = Mathf.Clamp(index, 0, options.Count - 1);
-            Persistent = persistent;
         }
 
         public List<string> Options { get; }
         public int Index { get; private set; }
         public string Value => Index >= 0 && Index < Options.Count ? Options[Index] : null;
-        public bool Persistent { get; }
 
         public event Action<string> OnValueChanged;
 

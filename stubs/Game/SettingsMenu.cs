@@ -21,14 +21,12 @@ namespace CG.Client
 
         /// <summary>The popup waiting for an answer (null title: none).</summary>
         public string PopupTitle { get; private set; }
-        public string PopupText { get; private set; }
 
         private void Awake() => Instance = this;
 
         public void ShowConfirmationPopup(string title, string text, Action confirm)
         {
             PopupTitle = title;
-            PopupText = text;
             _confirm = confirm;
         }
 
@@ -37,7 +35,7 @@ namespace CG.Client
         {
             Action confirm = _confirm;
             _confirm = null;
-            PopupTitle = PopupText = null;
+            PopupTitle = null;
             confirm?.Invoke();
         }
     }

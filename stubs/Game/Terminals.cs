@@ -44,6 +44,14 @@ namespace CG.Client.UI.Terminals
     {
         internal const float Delay = 0.5f;
         internal const float CameraDistance = 0.5f;
+
+        internal static void SetInTerminal(bool inTerminal)
+        {
+            if (LocalPlayer.I != null)
+            {
+                LocalPlayer.I.IsInTerminal = inTerminal;
+            }
+        }
     }
 }
 
@@ -60,20 +68,11 @@ namespace Gameplay.Terminals
         /// <summary>The player uses the terminal.</summary>
         public void Enter()
         {
-            if (LocalPlayer.I != null)
-            {
-                LocalPlayer.I.IsInTerminal = true;
-            }
+            TerminalParenting.SetInTerminal(true);
             StartCoroutine(DelayedParentWorldUiPanel());
         }
 
-        public void Exit()
-        {
-            if (LocalPlayer.I != null)
-            {
-                LocalPlayer.I.IsInTerminal = false;
-            }
-        }
+        public void Exit() => TerminalParenting.SetInTerminal(false);
 
         public void RecalculateFov()
         {
@@ -110,19 +109,8 @@ namespace CG.Client.Ship.Modules.Mediators
 
         public void Enter()
         {
-            if (LocalPlayer.I != null)
-            {
-                LocalPlayer.I.IsInTerminal = true;
-            }
+            TerminalParenting.SetInTerminal(true);
             StartCoroutine(DelayedParentWorldUiPanel());
-        }
-
-        public void Exit()
-        {
-            if (LocalPlayer.I != null)
-            {
-                LocalPlayer.I.IsInTerminal = false;
-            }
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]

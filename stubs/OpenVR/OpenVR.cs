@@ -49,7 +49,7 @@ public class CVROverlay
                 pOverlayHandle = 0UL;
                 return Current ? EVROverlayError.KeyInUse : EVROverlayError.RequestFailed;
             }
-            pOverlayHandle = SteamVrHost.Add(pchOverlayKey, pchOverlayName).Handle;
+            pOverlayHandle = SteamVrHost.Add(pchOverlayKey).Handle;
             return EVROverlayError.None;
         }
     }
@@ -108,7 +108,6 @@ public class CVROverlay
         return Change(ulOverlayHandle, o =>
         {
             o.TransformKind = SteamVrTransformKind.TrackedDeviceRelative;
-            o.DeviceIndex = unTrackedDevice;
             o.Transform = transform;
         });
     }
@@ -162,8 +161,8 @@ public class CVRSystem
     }
 
     /// <summary>
-    /// Fills index 0 with the headset's pose (turned on by its angular velocity over the prediction time); other
-    /// devices are not connected. The host gives the pose in the tracking space, so every origin gets the same one.
+    /// Fills index 0 with the headset's pose; other devices are not connected. The host gives the pose in the
+    /// tracking space, so every origin gets the same one.
     /// </summary>
     public void GetDeviceToAbsoluteTrackingPose(ETrackingUniverseOrigin eOrigin, float fPredictedSecondsToPhotonsFromNow, TrackedDevicePose_t[] pTrackedDevicePoseArray)
     {
@@ -172,11 +171,9 @@ public class CVRSystem
         {
             return;
         }
-        HmdVector3_t w = SteamVrHost.HeadAngularVelocity;
         pTrackedDevicePoseArray[0] = new TrackedDevicePose_t
         {
-            mDeviceToAbsoluteTracking = Predict(SteamVrHost.HeadPose, w, fPredictedSecondsToPhotonsFromNow),
-            vAngularVelocity = w,
+            mDeviceToAbsoluteTracking = SteamVrHost.HeadPose,
             bPoseIsValid = true,
         };
     }
@@ -186,33 +183,6 @@ public class CVRSystem
         pfSecondsSinceLastVsync = SteamVrHost.SecondsSinceLastVsync;
         pulFrameCounter = SteamVrHost.VsyncFrameCounter;
         return true;
-    }
-
-    /// <summary>Rotates the pose's rotation by the angle-axis w·t (Rodrigues), keeping its position.</summary>
-    private static HmdMatrix34_t Predict(HmdMatrix34_t m, HmdVector3_t w, float t)
-    {
-        float speed = (float)Math.Sqrt(w.v0 * w.v0 + w.v1 * w.v1 + w.v2 * w.v2);
-        float angle = speed * t;
-        if (angle == 0f)
-        {
-            return m;
-        }
-        float x = w.v0 / speed, y = w.v1 / speed, z = w.v2 / speed;
-        float c = (float)Math.Cos(angle), s = (float)Math.Sin(angle), k = 1f - c;
-        float[] r =
-        {
-            c + x * x * k, x * y * k - z * s, x * z * k + y * s,
-            y * x * k + z * s, c + y * y * k, y * z * k - x * s,
-            z * x * k - y * s, z * y * k + x * s, c + z * z * k,
-        };
-        float[] a = { m.m0, m.m1, m.m2, m.m4, m.m5, m.m6, m.m8, m.m9, m.m10 };
-        float P(int i, int j) => r[i * 3] * a[j] + r[i * 3 + 1] * a[3 + j] + r[i * 3 + 2] * a[6 + j];
-        return new HmdMatrix34_t
-        {
-            m0 = P(0, 0), m1 = P(0, 1), m2 = P(0, 2), m3 = m.m3,
-            m4 = P(1, 0), m5 = P(1, 1), m6 = P(1, 2), m7 = m.m7,
-            m8 = P(2, 0), m9 = P(2, 1), m10 = P(2, 2), m11 = m.m11,
-        };
     }
 }
 

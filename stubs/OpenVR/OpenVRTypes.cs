@@ -71,7 +71,6 @@ public enum VROverlayFlags
 
 public enum ETrackingUniverseOrigin
 {
-    TrackingUniverseSeated = 0,
     TrackingUniverseStanding = 1,
 }
 

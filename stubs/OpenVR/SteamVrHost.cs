@@ -16,7 +16,6 @@ public enum SteamVrTransformKind
 public sealed class SteamVrOverlay
 {
     public string Key { get; internal set; }
-    public string Name { get; internal set; }
     public ulong Handle { get; internal set; }
     /// <summary>The init token of the session that created it.</summary>
     public uint Owner { get; internal set; }
@@ -26,8 +25,6 @@ public sealed class SteamVrOverlay
     public SteamVrTransformKind TransformKind { get; internal set; }
     /// <summary>For an absolute transform.</summary>
     public ETrackingUniverseOrigin TrackingOrigin { get; internal set; }
-    /// <summary>For a device-relative transform.</summary>
-    public uint DeviceIndex { get; internal set; }
     public HmdMatrix34_t Transform { get; internal set; }
     public float WidthInMeters { get; internal set; } = 1f;
     public VRTextureBounds_t TextureBounds { get; internal set; } = new VRTextureBounds_t { uMax = 1f, vMax = 1f };
@@ -61,8 +58,6 @@ public static class SteamVrHost
     private static uint _lastToken;
     private static ulong _lastHandle;
 
-    public static bool Running => Session != null;
-
     /// <summary>Starts the runtime (restarts it if running) with a new init token and an empty overlay table.</summary>
     public static void Start()
     {
@@ -85,8 +80,6 @@ public static class SteamVrHost
 
     /// <summary>The headset's device-to-tracking-space transform (right-handed, metres); valid while HeadTracked.</summary>
     public static HmdMatrix34_t HeadPose { get; set; } = new HmdMatrix34_t { m0 = 1f, m5 = 1f, m10 = 1f };
-    /// <summary>Radians per second about the tracking space's axes; poses asked with a prediction time turn by it.</summary>
-    public static HmdVector3_t HeadAngularVelocity { get; set; }
     /// <summary>False (the default) until a pose is set: the headset's pose is reported as not valid.</summary>
     public static bool HeadTracked { get; set; }
 
@@ -139,9 +132,9 @@ public static class SteamVrHost
 
     internal static SteamVrOverlay ByHandle(ulong handle) => Table.Find(o => o.Handle == handle && o.Owner == OpenVR.GetInitToken());
 
-    internal static SteamVrOverlay Add(string key, string name)
+    internal static SteamVrOverlay Add(string key)
     {
-        var o = new SteamVrOverlay { Key = key, Name = name, Handle = ++_lastHandle, Owner = OpenVR.GetInitToken() };
+        var o = new SteamVrOverlay { Key = key, Handle = ++_lastHandle, Owner = OpenVR.GetInitToken() };
         Table.Add(o);
         return o;
     }

@@ -14,15 +14,11 @@ namespace Uuvr
         public enum CameraTrackingMode
         {
             Absolute,
-            RelativeMatrix,
             RelativeTransform,
-            Child,
         }
 
         public enum UiPatchMode
         {
-            None,
-            Mirror,
             CanvasRedirect,
         }
 

@@ -37,7 +37,7 @@ namespace BepInEx.Bootstrap
                 return null;
             }
 
-            var info = new PluginInfo(metadata, pluginType.FullName);
+            var info = new PluginInfo(metadata);
             PluginInfos[metadata.GUID] = info;
             if (ManagerObject == null)
             {

@@ -31,10 +31,7 @@ namespace BepInEx.Configuration
             return other is object && Section == other.Section && Key == other.Key;
         }
 
-        public override bool Equals(object obj) => Equals(obj as ConfigDefinition);
         public override int GetHashCode() => (Section.GetHashCode() * 397) ^ Key.GetHashCode();
-        public static bool operator ==(ConfigDefinition a, ConfigDefinition b) => a is null ? b is null : a.Equals(b);
-        public static bool operator !=(ConfigDefinition a, ConfigDefinition b) => !(a == b);
         public override string ToString() => Section + "." + Key;
     }
 }

@@ -18,10 +18,6 @@ namespace BepInEx.Configuration
         // Bound entries in the order they were bound, which is the order they are written in.
         private readonly List<ConfigEntryBase> _order = new List<ConfigEntryBase>();
 
-        public ConfigFile(string configPath, bool saveOnInit) : this(configPath, saveOnInit, null)
-        {
-        }
-
         public ConfigFile(string configPath, bool saveOnInit, BepInPlugin ownerMetadata)
         {
             if (configPath == null) throw new ArgumentNullException(nameof(configPath));

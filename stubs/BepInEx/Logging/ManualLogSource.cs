@@ -7,20 +7,14 @@ namespace BepInEx.Logging
     [Flags]
     public enum LogLevel
     {
-        None = 0,
-        Fatal = 1,
         Error = 2,
         Warning = 4,
-        Message = 8,
         Info = 16,
-        Debug = 32,
-        All = Fatal | Error | Warning | Message | Info | Debug,
     }
 
     public interface ILogSource : IDisposable
     {
         string SourceName { get; }
-        event EventHandler<LogEventArgs> LogEvent;
     }
 
     public class LogEventArgs : EventArgs
@@ -48,25 +42,17 @@ namespace BepInEx.Logging
         }
 
         public string SourceName { get; }
-        public event EventHandler<LogEventArgs> LogEvent;
 
         public void Log(LogLevel level, object data)
         {
             var args = new LogEventArgs(data, level, this);
-            LogEvent?.Invoke(this, args);
             Logger.Dispatch(this, args);
         }
 
-        public void LogFatal(object data) => Log(LogLevel.Fatal, data);
         public void LogError(object data) => Log(LogLevel.Error, data);
         public void LogWarning(object data) => Log(LogLevel.Warning, data);
-        public void LogMessage(object data) => Log(LogLevel.Message, data);
         public void LogInfo(object data) => Log(LogLevel.Info, data);
-        public void LogDebug(object data) => Log(LogLevel.Debug, data);
 
-        public void Dispose()
-        {
-            LogEvent = null;
-        }
+        public void Dispose() { }
     }
 }

@@ -12,11 +12,11 @@ namespace UnityEngine.InputSystem
         public BackgroundBehavior backgroundBehavior { get; set; } = BackgroundBehavior.ResetAndDisableNonBackgroundDevices;
 
         /// <summary>What happens when the game window loses focus. The keyboard and mouse are not background
-        /// devices, so both ResetAndDisable values reset and disable them; focus coming back enables them again.</summary>
+        /// devices, so ResetAndDisableNonBackgroundDevices resets and disables them; focus coming back enables
+        /// them again.</summary>
         public enum BackgroundBehavior
         {
             ResetAndDisableNonBackgroundDevices = 0,
-            ResetAndDisableAllDevices = 1,
             IgnoreFocus = 2,
         }
     }

@@ -1,4 +1,4 @@
-// Stand-in for Unity Input System's UnityEngine.InputSystem.Key: the keyboard's keys, in the real enum's order
+// Stand-in for Unity Input System's UnityEngine.InputSystem.Key: the keys the plugin names, in the real enum's order
 // (up to F12; the aliases such as AltGr are left out so that ToString() names each key once).
 namespace UnityEngine.InputSystem
 {
@@ -9,10 +9,10 @@ namespace UnityEngine.InputSystem
         Minus, Equals,
         A, B, C, D, E, F, G, H, I, J, K, L, M, N, O, P, Q, R, S, T, U, V, W, X, Y, Z,
         Digit1, Digit2, Digit3, Digit4, Digit5, Digit6, Digit7, Digit8, Digit9, Digit0,
-        LeftShift, RightShift, LeftAlt, RightAlt, LeftCtrl, RightCtrl, LeftMeta, RightMeta, ContextMenu,
+        LeftShift, RightShift, LeftAlt, RightAlt, LeftCtrl, RightCtrl,
         Escape, LeftArrow, RightArrow, UpArrow, DownArrow, Backspace, PageDown, PageUp, Home, End, Insert, Delete,
-        CapsLock, NumLock, PrintScreen, ScrollLock, Pause,
-        NumpadEnter, NumpadDivide, NumpadMultiply, NumpadPlus, NumpadMinus, NumpadPeriod, NumpadEquals,
+        CapsLock,
+        NumpadDivide, NumpadMultiply, NumpadPlus, NumpadMinus, NumpadPeriod,
         Numpad0, Numpad1, Numpad2, Numpad3, Numpad4, Numpad5, Numpad6, Numpad7, Numpad8, Numpad9,
         F1, F2, F3, F4, F5, F6, F7, F8, F9, F10, F11, F12,
     }

@@ -61,7 +61,6 @@ namespace UnityEngine.Rendering
         public void DrawMesh(Mesh mesh, Matrix4x4 matrix, Material material, int submeshIndex = 0, int shaderPass = -1) => Commands.Add(s =>
         {
             DrawCall call = DrawLog.Add(s, DrawKind.Mesh);
-            call.Mesh = mesh;
             call.Matrix = matrix;
             call.Material = material;
             call.Texture = material != null ? material.mainTexture : null;

@@ -16,7 +16,6 @@ namespace UnityEngine.Rendering
         /// <summary>The render target; null is the window.</summary>
         public RenderTexture Target;
         public Matrix4x4 View, Projection;
-        public Mesh Mesh;
         public Matrix4x4 Matrix;
         public Material Material;
         /// <summary>The material's texture and colour when the draw ran; the colour of a Clear.</summary>
@@ -25,8 +24,6 @@ namespace UnityEngine.Rendering
         /// <summary>Blit: the source (null is the window), scale and offset.</summary>
         public Texture Source;
         public Vector2 Scale, Offset;
-        /// <summary>UiOverlay: the camera whose screen-space UI was drawn.</summary>
-        public Camera Camera;
     }
 
     public static class DrawLog

@@ -120,8 +120,8 @@ namespace UnityEngine.Rendering.HighDefinition
 
     public class HDAdditionalCameraData : MonoBehaviour
     {
-        public enum ClearColorMode { Sky, Color, None }
-        public enum AntialiasingMode { None, FastApproximateAntialiasing, TemporalAntialiasing, SubpixelMorphologicalAntiAliasing }
+        public enum ClearColorMode { Sky }
+        public enum AntialiasingMode { None }
 
         public ClearColorMode clearColorMode;
         public AntialiasingMode antialiasing;
@@ -142,7 +142,7 @@ namespace UnityEngine.Rendering.HighDefinition
 
     public struct RenderPipelineSettings
     {
-        public enum ColorBufferFormat { R16G16B16A16 = 48, R11G11B10 = 74 }
+        public enum ColorBufferFormat { R11G11B10 = 74 }
 
         public ColorBufferFormat colorBufferFormat;
         public bool supportCustomPass;

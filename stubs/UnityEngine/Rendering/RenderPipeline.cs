@@ -25,7 +25,7 @@ namespace UnityEngine.Rendering
         {
             if (SupportedRenderingFeatures.active != null && SupportedRenderingFeatures.active.rendersUIOverlay)
             {
-                _state.Queue("UI overlay", new Action<RenderState>[] { s => DrawLog.Add(s, DrawKind.UiOverlay).Camera = camera });
+                _state.Queue("UI overlay", new Action<RenderState>[] { s => DrawLog.Add(s, DrawKind.UiOverlay) });
             }
         }
 

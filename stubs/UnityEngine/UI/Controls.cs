@@ -57,7 +57,7 @@ namespace UnityEngine.UIElements
 
     public class TemplateContainer : VisualElement { }
 
-    public enum ScrollViewMode { Vertical, Horizontal, VerticalAndHorizontal }
+    public enum ScrollViewMode { Vertical }
 
     public class ScrollView : VisualElement
     {
@@ -70,8 +70,6 @@ namespace UnityEngine.UIElements
 
     public interface INotifyValueChanged<T>
     {
-        T value { get; set; }
-        void SetValueWithoutNotify(T newValue);
     }
 
     public static class INotifyValueChangedExtensions
@@ -106,24 +104,12 @@ namespace UnityEngine.UIElements
         public virtual void SetValueWithoutNotify(TValueType newValue) => _value = newValue;
     }
 
-    public class TextField : BaseField<string>
-    {
-        public TextField() => SetValueWithoutNotify("");
-    }
+    public class TextField : BaseField<string> { }
 
     /// <summary>A float slider; its value is kept between lowValue and highValue.</summary>
     public class Slider : BaseField<float>
     {
-        private float _low, _high;
-
-        public Slider() : this(0f, 10f) { }
-
-        public Slider(float start, float end)
-        {
-            _low = start;
-            _high = end;
-            SetValueWithoutNotify(value);
-        }
+        private float _low, _high = 10f;
 
         public float lowValue { get => _low; set { _low = value; this.value = base.value; } }
         public float highValue { get => _high; set { _high = value; this.value = base.value; } }
@@ -141,13 +127,7 @@ namespace UnityEngine.UIElements
     /// <summary>A dropdown of strings: value is the chosen string, index its place in choices.</summary>
     public class DropdownField : BaseField<string>
     {
-        public DropdownField() : this(new List<string>(), -1) { }
-
-        public DropdownField(List<string> choices, int defaultIndex)
-        {
-            this.choices = choices;
-            if (defaultIndex >= 0 && defaultIndex < choices.Count) SetValueWithoutNotify(choices[defaultIndex]);
-        }
+        public DropdownField() => choices = new List<string>();
 
         public virtual List<string> choices { get; set; }
 

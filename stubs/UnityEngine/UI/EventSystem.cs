@@ -1,6 +1,6 @@
 // Stand-in for Unity's uGUI event system (UnityEngine.EventSystems): EventSystem (current is the first enabled
 // one), its input module, PointerEventData, RaycastResult, BaseRaycaster. RaycastAll clears the list, asks every
-// active raycaster (GraphicRaycaster on canvases) and sorts the hits topmost first: canvas sortingOrder, then depth.
+// active raycaster (none is made here) and sorts the hits topmost first: canvas sortingOrder, then depth.
 using System.Collections.Generic;
 using System.Linq;
 

@@ -6,13 +6,11 @@ namespace UnityEngine.UIElements
 {
     public delegate void EventCallback<in TEventType>(TEventType evt);
 
-    public enum MouseButton { LeftMouse, RightMouse, MiddleMouse }
+    public enum MouseButton { LeftMouse }
 
     public abstract class EventBase : IDisposable
     {
         public IEventHandler target { get; set; }
-        public bool isPropagationStopped { get; private set; }
-        public void StopPropagation() => isPropagationStopped = true;
         public virtual void Dispose() { }
     }
 
@@ -29,13 +27,11 @@ namespace UnityEngine.UIElements
 
     public sealed class ChangeEvent<T> : EventBase<ChangeEvent<T>>
     {
-        public T previousValue { get; private set; }
         public T newValue { get; private set; }
 
         public static ChangeEvent<T> GetPooled(T previousValue, T newValue)
         {
             ChangeEvent<T> e = GetPooled();
-            e.previousValue = previousValue;
             e.newValue = newValue;
             return e;
         }

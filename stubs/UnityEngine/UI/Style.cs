@@ -1,8 +1,9 @@
 // Stand-in for Unity's UI Toolkit styles (UnityEngine.UIElements): the style value types with their conversions,
 // the inline style (IStyle) an element keeps, style sheets of class rules, and the resolved style (IResolvedStyle)
 // read back from them. A resolved value is the inline value, else the last matching class rule of the sheets on
-// the element and its ancestors (nearest first), else the property's initial value (visibility is inherited from
-// the parent, as in USS). StyleKeyword.Null or Initial removes an inline value; other keywords override sheets.
+// the element and its ancestors (nearest first), else the property's initial value. Visibility and opacity cannot
+// be set here, so they resolve to Visible and 1. StyleKeyword.Null or Initial removes an inline value; other
+// keywords override sheets.
 // Stand-in only: a StyleSheet's rules are added with AddRule (the real one is imported from a .uss file).
 using System;
 using System.Collections.Generic;
@@ -10,16 +11,16 @@ using System.Runtime.CompilerServices;
 
 namespace UnityEngine.UIElements
 {
-    public enum StyleKeyword { Undefined, Null, Auto, None, Initial }
+    public enum StyleKeyword { Undefined, Null, None, Initial }
     public enum LengthUnit { Pixel, Percent }
     public enum DisplayStyle { Flex, None }
     public enum Visibility { Visible, Hidden }
-    public enum Position { Relative, Absolute }
-    public enum FlexDirection { Column, ColumnReverse, Row, RowReverse }
-    public enum Align { Auto, FlexStart, Center, FlexEnd, Stretch }
-    public enum Justify { FlexStart, Center, FlexEnd, SpaceBetween, SpaceAround }
-    public enum Overflow { Visible, Hidden }
-    public enum WhiteSpace { Normal, NoWrap }
+    public enum Position { Absolute }
+    public enum FlexDirection { Column, Row }
+    public enum Align { Center }
+    public enum Justify { Center, FlexEnd }
+    public enum Overflow { Hidden }
+    public enum WhiteSpace { Normal }
     public enum PickingMode { Position, Ignore }
 
     internal interface IStyleValue
@@ -34,7 +35,6 @@ namespace UnityEngine.UIElements
         public float value { get; set; }
         public LengthUnit unit { get; set; }
         public static Length Percent(float value) => new Length(value, LengthUnit.Percent);
-        public static implicit operator Length(float value) => new Length(value);
     }
 
     public struct StyleLength : IStyleValue
@@ -81,13 +81,10 @@ namespace UnityEngine.UIElements
 
     public struct StyleBackground : IStyleValue
     {
-        public StyleBackground(Background v) { value = v; keyword = StyleKeyword.Undefined; }
-        public StyleBackground(Texture2D v) : this(Background.FromTexture2D(v)) { }
         public StyleBackground(StyleKeyword keyword) { value = default; this.keyword = keyword; }
         public Background value { get; set; }
         public StyleKeyword keyword { get; set; }
         public static implicit operator StyleBackground(StyleKeyword keyword) => new StyleBackground(keyword);
-        public static implicit operator StyleBackground(Background v) => new StyleBackground(v);
     }
 
     /// <summary>A background image: one of a texture, render texture, sprite or vector image.</summary>
@@ -97,7 +94,6 @@ namespace UnityEngine.UIElements
         public RenderTexture renderTexture { get; set; }
         public Sprite sprite { get; set; }
         public VectorImage vectorImage { get; set; }
-        public static Background FromTexture2D(Texture2D t) => new Background { texture = t };
     }
 
     public sealed class VectorImage : ScriptableObject { }
@@ -136,8 +132,6 @@ namespace UnityEngine.UIElements
         StyleEnum<Justify> justifyContent { get; set; }
         StyleEnum<Overflow> overflow { get; set; }
         StyleEnum<DisplayStyle> display { get; set; }
-        StyleEnum<Visibility> visibility { get; set; }
-        StyleFloat opacity { get; set; }
         StyleColor backgroundColor { get; set; }
         StyleBackground backgroundImage { get; set; }
         StyleColor color { get; set; }
@@ -207,8 +201,6 @@ namespace UnityEngine.UIElements
         public StyleEnum<Justify> justifyContent { get => Get<StyleEnum<Justify>>(StyleKeyword.Null); set => Set(value); }
         public StyleEnum<Overflow> overflow { get => Get<StyleEnum<Overflow>>(StyleKeyword.Null); set => Set(value); }
         public StyleEnum<DisplayStyle> display { get => Get<StyleEnum<DisplayStyle>>(StyleKeyword.Null); set => Set(value); }
-        public StyleEnum<Visibility> visibility { get => Get<StyleEnum<Visibility>>(StyleKeyword.Null); set => Set(value); }
-        public StyleFloat opacity { get => Get(NoFloat); set => Set(value); }
         public StyleColor backgroundColor { get => Get(NoColor); set => Set(value); }
         public StyleBackground backgroundImage { get => Get<StyleBackground>(StyleKeyword.Null); set => Set(value); }
         public StyleColor color { get => Get(NoColor); set => Set(value); }
@@ -291,9 +283,8 @@ namespace UnityEngine.UIElements
         private Color C(string name) => TryGet(name, out StyleColor v) ? v.value : Color.clear;
 
         public DisplayStyle display => TryGet("display", out StyleEnum<DisplayStyle> v) ? v.value : DisplayStyle.Flex;
-        public Visibility visibility => TryGet("visibility", out StyleEnum<Visibility> v) ? v.value
-            : _element.hierarchy.parent?.resolvedStyle.visibility ?? Visibility.Visible;
-        public float opacity => F("opacity", 1f);
+        public Visibility visibility => Visibility.Visible;
+        public float opacity => 1f;
         public Color backgroundColor => C("backgroundColor");
         public Background backgroundImage => TryGet("backgroundImage", out StyleBackground v) ? v.value : default;
         public float borderLeftWidth => F("borderLeftWidth", 0f);

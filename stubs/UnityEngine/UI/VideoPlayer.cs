@@ -2,9 +2,9 @@
 // active) and it plays until Stop or until it is disabled. No clip is decoded and no frame is rendered.
 namespace UnityEngine.Video
 {
-    public enum VideoRenderMode { CameraFarPlane, CameraNearPlane, RenderTexture, MaterialOverride, APIOnly }
+    public enum VideoRenderMode { CameraFarPlane, CameraNearPlane, RenderTexture }
 
-    public enum VideoAspectRatio { NoScaling, FitVertically, FitHorizontally, FitInside, FitOutside, Stretch }
+    public enum VideoAspectRatio { FitVertically, FitInside }
 
     public sealed class VideoPlayer : Behaviour
     {

@@ -16,7 +16,6 @@ namespace UnityEngine.UIElements
 {
     public interface IEventHandler
     {
-        void SendEvent(EventBase e);
     }
 
     public abstract class CallbackEventHandler : IEventHandler
@@ -37,14 +36,12 @@ namespace UnityEngine.UIElements
             _callbacks?.RemoveAll(c => c.type == typeof(TEventType) && c.callback.Equals(callback));
         }
 
-        public abstract void SendEvent(EventBase e);
-
         internal void Invoke(EventBase e)
         {
             if (_callbacks == null) return;
             foreach (var c in _callbacks.ToArray())
             {
-                if (c.type == e.GetType() && !e.isPropagationStopped) c.invoke(e);
+                if (c.type == e.GetType()) c.invoke(e);
             }
         }
     }
@@ -189,11 +186,11 @@ namespace UnityEngine.UIElements
         }
 
         /// <summary>Dispatches the event to its target (this element if none is set) and then up its ancestors.</summary>
-        public override void SendEvent(EventBase e)
+        public void SendEvent(EventBase e)
         {
             if (e == null || panel == null) return;
             if (e.target == null) e.target = this;
-            for (VisualElement current = e.target as VisualElement ?? this; current != null && !e.isPropagationStopped; current = current._parent)
+            for (VisualElement current = e.target as VisualElement ?? this; current != null; current = current._parent)
             {
                 current.Invoke(e);
             }
