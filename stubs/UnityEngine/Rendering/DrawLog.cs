@@ -130,13 +130,18 @@ namespace UnityEngine.Rendering
             {
                 from = (Color32[])from.Clone();
             }
+            // The source column of each destination column is the same on every row.
+            var columns = new int[dw];
+            for (int x = 0; x < dw; x++)
+            {
+                columns[x] = Mathf.Clamp((int)Math.Floor(((x + 0.5f) / dw * scale.x + offset.x) * sw), 0, sw - 1);
+            }
             for (int y = 0; y < dh; y++)
             {
-                int sy = Mathf.Clamp((int)Math.Floor(((y + 0.5f) / dh * scale.y + offset.y) * sh), 0, sh - 1);
+                int row = Mathf.Clamp((int)Math.Floor(((y + 0.5f) / dh * scale.y + offset.y) * sh), 0, sh - 1) * sw;
                 for (int x = 0; x < dw; x++)
                 {
-                    int sx = Mathf.Clamp((int)Math.Floor(((x + 0.5f) / dw * scale.x + offset.x) * sw), 0, sw - 1);
-                    to[y * dw + x] = from[sy * sw + sx];
+                    to[y * dw + x] = from[row + columns[x]];
                 }
             }
         }
