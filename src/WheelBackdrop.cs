@@ -67,7 +67,8 @@ namespace VoidCrewVRUIFix
                 // test, so such frames are skipped.
                 if (screen.width < 1f || screen.height < 1f)
                     return;
-                Clear(root, screen);
+                // Only the wheel and what it holds are scanned; other screens on the panel keep their backgrounds.
+                Clear(_shown, screen);
             }
             catch (System.Exception e)
             {
