@@ -103,26 +103,26 @@ namespace VoidCrewVRUIFix
 
             // Markers, screen points and mouse rays for the player camera, in both the
             // mono and the per-eye overloads.
-            Type[] sphereOnly = { typeof(Vector3) };
+            Type[] monoParameters = { typeof(Vector3) };
             // The per-eye overloads need their own patches, because calling the mono overload does
             // not pass through them.
-            Type[] toEyes = { typeof(Vector3), typeof(CameraEye) };
+            Type[] eyeParameters = { typeof(Vector3), typeof(CameraEye) };
 
-            PatchMethod(harmony, AccessTools.Method(typeof(Camera), "WorldToViewportPoint", sphereOnly),
+            PatchMethod(harmony, AccessTools.Method(typeof(Camera), "WorldToViewportPoint", monoParameters),
                 "WorldToViewportMono", null, "marker alignment", applied, skipped);
-            PatchMethod(harmony, AccessTools.Method(typeof(Camera), "WorldToViewportPoint", toEyes),
+            PatchMethod(harmony, AccessTools.Method(typeof(Camera), "WorldToViewportPoint", eyeParameters),
                 "WorldToViewport", null, "marker alignment (eye)", applied, skipped);
-            PatchMethod(harmony, AccessTools.Method(typeof(Camera), "WorldToScreenPoint", sphereOnly),
+            PatchMethod(harmony, AccessTools.Method(typeof(Camera), "WorldToScreenPoint", monoParameters),
                 "WorldToScreenMono", null, "screen alignment", applied, skipped);
-            PatchMethod(harmony, AccessTools.Method(typeof(Camera), "WorldToScreenPoint", toEyes),
+            PatchMethod(harmony, AccessTools.Method(typeof(Camera), "WorldToScreenPoint", eyeParameters),
                 "WorldToScreen", null, "screen alignment (eye)", applied, skipped);
-            PatchMethod(harmony, AccessTools.Method(typeof(Camera), "ScreenToWorldPoint", sphereOnly),
+            PatchMethod(harmony, AccessTools.Method(typeof(Camera), "ScreenToWorldPoint", monoParameters),
                 "ScreenToWorldMono", null, "terminal mouse aim", applied, skipped);
-            PatchMethod(harmony, AccessTools.Method(typeof(Camera), "ScreenToWorldPoint", toEyes),
+            PatchMethod(harmony, AccessTools.Method(typeof(Camera), "ScreenToWorldPoint", eyeParameters),
                 "ScreenToWorld", null, "terminal mouse aim (eye)", applied, skipped);
-            PatchMethod(harmony, AccessTools.Method(typeof(Camera), "ScreenPointToRay", sphereOnly),
+            PatchMethod(harmony, AccessTools.Method(typeof(Camera), "ScreenPointToRay", monoParameters),
                 "ScreenPointToRayMono", null, "mouse rays", applied, skipped);
-            PatchMethod(harmony, AccessTools.Method(typeof(Camera), "ScreenPointToRay", toEyes),
+            PatchMethod(harmony, AccessTools.Method(typeof(Camera), "ScreenPointToRay", eyeParameters),
                 "ScreenPointToRay", null, "mouse rays (eye)", applied, skipped);
 
             // Looked up after patching and independently of it, so the cursor refresh can still
@@ -393,9 +393,9 @@ namespace VoidCrewVRUIFix
         static void DlssRestorePassId(HDCamera camera)
         {
             // Reset before Restore, so a stale id is never reused if Restore throws.
-            var eye = _dlssPassIdToRestore;
+            var passId = _dlssPassIdToRestore;
             _dlssPassIdToRestore = -1;
-            DlssEyes.Restore(camera, eye);
+            DlssEyes.Restore(camera, passId);
         }
 
         // Runs our own coroutine in place of the game's when terminal screens are handled.

@@ -69,8 +69,8 @@ namespace VoidCrewVRUIFix
             // Tilts the forward direction by the panel's vertical offset over its distance. For
             // example, a height offset of -0.2 at a distance of 2 gives (0, -0.1, 1), about 5.7°
             // below straight ahead. Distance must not be zero.
-            var down = new Vector3(0f, PanelLayout.HeightOffset / PanelLayout.Distance, 1f);
-            return ViewRotation(camera) * Quaternion.LookRotation(down);
+            var direction = new Vector3(0f, PanelLayout.HeightOffset / PanelLayout.Distance, 1f);
+            return ViewRotation(camera) * Quaternion.LookRotation(direction);
         }
 
         // Where the player camera looks with the headset: the view kept while the camera

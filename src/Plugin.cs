@@ -6,7 +6,7 @@ using UnityEngine;
 namespace VoidCrewVRUIFix
 {
     [BepInPlugin(Guid, Name, Version)]
-    [BepInDependency("raicuparta.uuvr-modern", BepInDependency.DependencyFlags.SoftDependency)]
+    [BepInDependency(UuvrCompat.UuvrGuid, BepInDependency.DependencyFlags.SoftDependency)]
     public class Plugin : BaseUnityPlugin
     {
         public const string Guid = "com.user.voidcrew.vruifix";

@@ -9,8 +9,8 @@ namespace VoidCrewVRUIFix
         public static Mesh CreateQuad(bool flipped)
         {
             // Unflipped, the bottom vertices take v 0 and the top v 1; flipped swaps them.
-            float vTop = flipped ? 1f : 0f;
-            float vBottom = flipped ? 0f : 1f;
+            float vBottom = flipped ? 1f : 0f;
+            float vTop = flipped ? 0f : 1f;
 
             Mesh mesh = new Mesh
             {
@@ -26,10 +26,10 @@ namespace VoidCrewVRUIFix
             };
             mesh.uv = new[]
             {
-                new Vector2(0, vTop),
-                new Vector2(1, vTop),
+                new Vector2(0, vBottom),
                 new Vector2(1, vBottom),
-                new Vector2(0, vBottom)
+                new Vector2(1, vTop),
+                new Vector2(0, vTop)
             };
             mesh.colors = new[] { Color.white, Color.white, Color.white, Color.white };
             // Two triangles 0-2-1 and 0-3-2, wound to face the viewer in Unity's clockwise
@@ -49,8 +49,7 @@ namespace VoidCrewVRUIFix
                 name = name,
                 hideFlags = HideFlags.HideAndDontSave
             };
-            // UnityEngine.Rendering.CompareFunction.Always
-            material.SetInt("unity_GUIZTestMode", 8);
+            material.SetInt("unity_GUIZTestMode", (int)UnityEngine.Rendering.CompareFunction.Always);
             material.SetVector("_TextureSampleAdd", Vector4.zero);
             return material;
         }

@@ -212,7 +212,7 @@ namespace VoidCrewVRUIFix
             string[] headLockedLabels = new string[1 + layers.Length];
             // Index 0 is reserved for the FPS counter, so HUD layer i uses index i + 1. The
             // indexes of state.Pictures must match this order.
-            headLockedHandles[0] = FindOrCreate(overlay, "voidcrew.vruifix.fps", "Void Crew FPS counter");
+            headLockedHandles[0] = FindOrCreate(overlay, HudLayers.FpsOverlayKey, "Void Crew FPS counter");
             headLockedLabels[0] = "fps";
             for (int i = 0; i < layers.Length; i++)
             {
@@ -319,8 +319,8 @@ namespace VoidCrewVRUIFix
                 {
                     // This is an identity rotation placed `distance` metres straight ahead of the
                     // headset, along OpenVR's −z.
-                    HmdMatrix34_t position = new HmdMatrix34_t { m0 = 1f, m5 = 1f, m10 = 1f, m11 = -distance };
-                    Check(_overlay.SetOverlayTransformTrackedDeviceRelative(_fillHandle, OpenVR.k_unTrackedDeviceIndex_Hmd, ref position), "SetOverlayTransformTrackedDeviceRelative(fill)");
+                    HmdMatrix34_t transform = new HmdMatrix34_t { m0 = 1f, m5 = 1f, m10 = 1f, m11 = -distance };
+                    Check(_overlay.SetOverlayTransformTrackedDeviceRelative(_fillHandle, OpenVR.k_unTrackedDeviceIndex_Hmd, ref transform), "SetOverlayTransformTrackedDeviceRelative(fill)");
                     // The width spans ±FillHalfAngle (80°) around the view, which is 2·d·tan 80° ≈
                     // 11.34·d. At 3.22 m that is about 36.5 m.
                     Check(_overlay.SetOverlayWidthInMeters(_fillHandle, 2f * distance * Mathf.Tan(FillHalfAngle * Mathf.Deg2Rad)), "SetOverlayWidthInMeters(fill)");
@@ -878,8 +878,7 @@ namespace VoidCrewVRUIFix
                 overlay.HideOverlay(handle);
                 lock (SubmitLock)
                 {
-                    SubmitSlot[] slots = HeadLockedSlots;
-                    slots[slot] = new SubmitSlot { Handle = handle };
+                    HeadLockedSlots[slot] = new SubmitSlot { Handle = handle };
                 }
             }
 
@@ -898,8 +897,7 @@ namespace VoidCrewVRUIFix
                         IntPtr texture = picture.Texture.GetNativeTexturePtr();
                         lock (SubmitLock)
                         {
-                            SubmitSlot[] slots = HeadLockedSlots;
-                            slots[_slot].Texture = new Texture_t
+                            HeadLockedSlots[_slot].Texture = new Texture_t
                             {
                                 handle = texture,
                                 eType = ETextureType.DirectX,

@@ -36,7 +36,7 @@ namespace VoidCrewVRUIFix
             Kept(terminal);
             // The terminal's members are looked up only for the first terminal type seen; later
             // types reuse them.
-            Resolve(((object)terminal).GetType());
+            Resolve(terminal.GetType());
             // Each step runs on its own guard, so one failing step doesn't stop the ones after it.
             Run("Updating the terminal camera's field of view", () =>
                 _recalculateFov?.Invoke(terminal, null));
@@ -180,7 +180,7 @@ namespace VoidCrewVRUIFix
                 _worldSpaceUiType = AccessTools.TypeByName("CG.Client.UI.Terminals.WorldSpaceUI");
             }
 
-            FieldInfo field = AccessTools.Field(((object)terminal).GetType(), fieldName);
+            FieldInfo field = AccessTools.Field(terminal.GetType(), fieldName);
             Component holder = field != null ? field.GetValue(terminal) as Component : null;
             if (holder == null || _worldSpaceUiType == null)
             {
@@ -206,7 +206,7 @@ namespace VoidCrewVRUIFix
         {
             // Returning false hands the event back to the game's own mapping, which happens only
             // when the size fields are missing.
-            if (!ResolveScreenSize(((object)worldSpaceUi).GetType()))
+            if (!ResolveScreenSize(worldSpaceUi.GetType()))
             {
                 return false;
             }

@@ -86,8 +86,8 @@ namespace VoidCrewVRUIFix
                 return false;
             }
 
-            // MaxShareOfScreen is a fraction, so 0.9 on a 1920-wide screen rejects graphics wider
-            // than 1728 pixels.
+            // MaxShareOfScreen is a fraction, so 0.6 on a 1920-wide screen rejects graphics wider
+            // than 1152 pixels.
             float maxWidth = Screen.width * MaxShareOfScreen;
             float maxHeight = Screen.height * MaxShareOfScreen;
             bool foundAny = false;

@@ -195,7 +195,6 @@ namespace VoidCrewVRUIFix
                 // the shared editing state be cleared when it was the last one open.
                 if (window._window.panel == null)
                 {
-                    // The panel is gone: close and forget this window.
                     if (window._open) window.Close();
                     Windows.RemoveAt(i);
                     continue;
@@ -203,7 +202,7 @@ namespace VoidCrewVRUIFix
                 if (!window._open) continue;
                 // When the game covers the window, it is closed, which also clears the shared
                 // editing state.
-                if (!VrSettingsTab.IsShowing(window._window))   // the game covered it
+                if (!VrSettingsTab.IsShowing(window._window))
                 {
                     window.Close();
                     continue;
@@ -263,10 +262,7 @@ namespace VoidCrewVRUIFix
 
         private void AddPiece(Piece piece)
         {
-            // The closures capture this local, so the list button and the box both choose this
-            // exact piece.
-            Piece current = piece;
-            piece.ListButton = MakeButton(piece.Title, () => Select(current));
+            piece.ListButton = MakeButton(piece.Title, () => Select(piece));
             piece.ListButton.style.unityTextAlign = TextAnchor.MiddleLeft;
             piece.ListButton.style.marginBottom = 6f;
             _list.Add(piece.ListButton);
@@ -281,7 +277,7 @@ namespace VoidCrewVRUIFix
             piece.BoxLabel.style.unityTextAlign = TextAnchor.MiddleCenter;
             piece.BoxLabel.style.whiteSpace = WhiteSpace.Normal;
             piece.Box.Add(piece.BoxLabel);
-            piece.Box.RegisterCallback<ClickEvent>(_ => Select(current));
+            piece.Box.RegisterCallback<ClickEvent>(_ => Select(piece));
             _view.Add(piece.Box);
             _pieces.Add(piece);
         }

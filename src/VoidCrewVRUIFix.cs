@@ -328,15 +328,15 @@ namespace VoidCrewVRUIFix {
 			_drawnColour = colour;
 			// A translucent plate behind just the number: it keeps it readable over busy UI without covering the
 			// screen it is overlaid on.
-			int number_width = PixelFont.Width(text, Scale);
+			int textWidth = PixelFont.Width(text, Scale);
 			// Centres the text horizontally. The plate extends Padding pixels either side of it
 			// and is clamped to the texture.
-			int left = (TextureWidth - number_width) / 2;
-			int plate_from = Mathf.Max(0, left - Padding);
-			int plate_to = Mathf.Min(TextureWidth, left + number_width + Padding);
+			int left = (TextureWidth - textWidth) / 2;
+			int plateFrom = Mathf.Max(0, left - Padding);
+			int plateTo = Mathf.Min(TextureWidth, left + textWidth + Padding);
 			for (int y = 0; y < TextureHeight; y++) {
 				for (int x = 0; x < TextureWidth; x++) {
-					_pixels[y * TextureWidth + x] = x >= plate_from && x < plate_to ? Background : Clear;
+					_pixels[y * TextureWidth + x] = x >= plateFrom && x < plateTo ? Background : Clear;
 				}
 			}
 			// The text is placed Padding pixels into the texture vertically.

@@ -122,11 +122,11 @@ namespace VoidCrewVRUIFix
             // the panel is itself the top-level tab). CreatePanel walks up the same number of
             // steps in the fresh clone, so the new tab has the same wrapper elements around its
             // rows as General has.
-            int graphicsPanelDepth = Depth(generalPanel, generalTopLevel);
+            int generalPanelDepth = Depth(generalPanel, generalTopLevel);
             int graphicsTabIndex = container.hierarchy.IndexOf(graphicsTopLevel);
 
             VisualElement rows;
-            VisualElement panel = CreatePanel(document, generalPanel, graphicsPanelDepth, out rows);
+            VisualElement panel = CreatePanel(document, generalPanel, generalPanelDepth, out rows);
             panel.name = PanelName;
             // Hidden at first like the other inactive panels. The tab ribbon shows it when its
             // header is selected.
@@ -249,9 +249,9 @@ namespace VoidCrewVRUIFix
         /// </summary>
         private static VisualElement CreatePanel(UIDocument document, VisualElement generalPanel, int panelDepth, out VisualElement rows)
         {
-            VisualTreeAsset clone = document.visualTreeAsset;
-            VisualElement panel = clone != null
-                ? clone.Instantiate().Q("GeneralSettingsPanel")
+            VisualTreeAsset treeAsset = document.visualTreeAsset;
+            VisualElement panel = treeAsset != null
+                ? treeAsset.Instantiate().Q("GeneralSettingsPanel")
                 : null;
             // Climbs from the clone's General panel to the element that stands where General's
             // top-level tab stands. If the clone's tree is shallower than that, panel becomes null
@@ -621,8 +621,8 @@ namespace VoidCrewVRUIFix
             // The prefix keeps these names apart from the game's own setting names, because the
             // same name is used as the key in the shared tooltip dictionary.
             row.SettingName = "VoidCrewVRUIFix " + label;
-            Label tooltipLabel = row.Q<Label>("SettingsLabel");
-            if (tooltipLabel != null) tooltipLabel.text = label;
+            Label nameLabel = row.Q<Label>("SettingsLabel");
+            if (nameLabel != null) nameLabel.text = label;
             SettingsTooltipsList.Tooltips[row.SettingName] = new DefaultableLocalizedString { FallBackString = help };
             row.AddOrUpdateTooltip(row.SettingName);
         }
