@@ -258,7 +258,7 @@ namespace UI.Settings
         }
 
         public Slider slider;
-        private Label _value;
+        private Label _valueLabel;
 
         public NumberDisplayMode DisplayMode { get; set; }
         /// <summary>The number format of the shown value.</summary>
@@ -271,7 +271,7 @@ namespace UI.Settings
             base.SetupContainers();
             AddToClassList("settings-entry-type__slider");
             slider = VEFactoryHelper.SetupVE<Slider>(inputContainer, "SettingsSlider", "settings-slider");
-            _value = VEFactoryHelper.SetupVE<Label>(inputContainer, "SettingsSliderValue", "settings-slider__value");
+            _valueLabel = VEFactoryHelper.SetupVE<Label>(inputContainer, "SettingsSliderValue", "settings-slider__value");
             slider.RegisterValueChangedCallback(e =>
             {
                 ShowValue(e.newValue);
@@ -292,7 +292,7 @@ namespace UI.Settings
         private void ShowValue(float value)
         {
             bool percent = DisplayMode == NumberDisplayMode.Percentile;
-            _value.text = (percent ? value * 100f : value).ToString(ValueCulture, CultureInfo.InvariantCulture) + (percent ? "%" : "");
+            _valueLabel.text = (percent ? value * 100f : value).ToString(ValueCulture, CultureInfo.InvariantCulture) + (percent ? "%" : "");
         }
     }
 

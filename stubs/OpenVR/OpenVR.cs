@@ -193,8 +193,8 @@ public class CVRCompositor
     public ETrackingUniverseOrigin GetTrackingSpace() => SteamVrHost.TrackingSpace;
 
     /// <summary>
-    /// Copies SteamVrHost.FrameTimings[unFramesAgo] (0 = the frame in progress), or the oldest one when asked
-    /// further back than the history; false with no history or when m_nSize is not the struct's size.
+    /// Copies SteamVrHost.FrameTimings[unFramesAgo] (0 = the frame in progress); false when asked as far back
+    /// as the history's length or further (so also with no history), or when m_nSize is not the struct's size.
     /// </summary>
     public bool GetFrameTiming(ref Compositor_FrameTiming pTiming, uint unFramesAgo)
     {

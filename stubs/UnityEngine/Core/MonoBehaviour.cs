@@ -27,7 +27,6 @@ namespace UnityEngine
             return co;
         }
 
-
         internal override void Message(string name)
         {
             MethodInfo method = Find(GetType(), name);

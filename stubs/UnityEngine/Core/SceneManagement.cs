@@ -23,7 +23,7 @@ namespace UnityEngine.SceneManagement
 
     public static class SceneManager
     {
-        private static int s_Handles = 2;
+        private static int s_NextHandle = 2;
         private static Scene s_Active = new Scene(1, "SampleScene");
         internal static readonly Scene DontDestroyScene = new Scene(-1, "DontDestroyOnLoad");
 
@@ -41,7 +41,7 @@ namespace UnityEngine.SceneManagement
                     go.DestroyNow();
                 }
             }
-            s_Active = new Scene(s_Handles++, sceneName);
+            s_Active = new Scene(s_NextHandle++, sceneName);
             EngineHost.Raise(sceneLoaded, s_Active, LoadSceneMode.Single);
         }
     }

@@ -56,8 +56,6 @@ namespace UnityEngine
             set => SetParent(value, true);
         }
 
-
-
         public void SetParent(Transform parent, bool worldPositionStays)
         {
             if (ReferenceEquals(parent, _parent))

@@ -45,7 +45,7 @@ namespace UnityEngine.UIElements
         {
             add
             {
-                if (_clickable == null) clickable = new Clickable((Action)null);
+                if (_clickable == null) clickable = new Clickable(null);
                 _clickable.clicked += value;
             }
             remove

@@ -279,21 +279,21 @@ namespace UnityEngine.UIElements
             return false;
         }
 
-        private float F(string name, float initial) => TryGet(name, out StyleFloat v) ? v.value : initial;
-        private Color C(string name) => TryGet(name, out StyleColor v) ? v.value : Color.clear;
+        private float FloatOf(string name, float initial) => TryGet(name, out StyleFloat v) ? v.value : initial;
+        private Color ColorOf(string name) => TryGet(name, out StyleColor v) ? v.value : Color.clear;
 
         public DisplayStyle display => TryGet("display", out StyleEnum<DisplayStyle> v) ? v.value : DisplayStyle.Flex;
         public Visibility visibility => Visibility.Visible;
         public float opacity => 1f;
-        public Color backgroundColor => C("backgroundColor");
+        public Color backgroundColor => ColorOf("backgroundColor");
         public Background backgroundImage => TryGet("backgroundImage", out StyleBackground v) ? v.value : default;
-        public float borderLeftWidth => F("borderLeftWidth", 0f);
-        public float borderTopWidth => F("borderTopWidth", 0f);
-        public float borderRightWidth => F("borderRightWidth", 0f);
-        public float borderBottomWidth => F("borderBottomWidth", 0f);
-        public Color borderLeftColor => C("borderLeftColor");
-        public Color borderTopColor => C("borderTopColor");
-        public Color borderRightColor => C("borderRightColor");
-        public Color borderBottomColor => C("borderBottomColor");
+        public float borderLeftWidth => FloatOf("borderLeftWidth", 0f);
+        public float borderTopWidth => FloatOf("borderTopWidth", 0f);
+        public float borderRightWidth => FloatOf("borderRightWidth", 0f);
+        public float borderBottomWidth => FloatOf("borderBottomWidth", 0f);
+        public Color borderLeftColor => ColorOf("borderLeftColor");
+        public Color borderTopColor => ColorOf("borderTopColor");
+        public Color borderRightColor => ColorOf("borderRightColor");
+        public Color borderBottomColor => ColorOf("borderBottomColor");
     }
 }

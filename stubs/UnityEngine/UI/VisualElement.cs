@@ -126,8 +126,7 @@ namespace UnityEngine.UIElements
 
         public void Clear()
         {
-            VisualElement container = contentContainer;
-            foreach (VisualElement child in container._children.ToArray()) child.RemoveFromHierarchy();
+            foreach (VisualElement child in contentContainer._children.ToArray()) child.RemoveFromHierarchy();
         }
 
         public void RemoveFromHierarchy()
