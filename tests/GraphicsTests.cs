@@ -76,7 +76,6 @@ namespace VoidCrewVRUIFix.Tests
             field.SetValue(asset, settings);
         }
 
-
         [Fact]
         public void UnderUuvrTheUpscalingOptionsFollowTheFixesSettings()
         {

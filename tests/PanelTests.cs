@@ -59,7 +59,7 @@ namespace VoidCrewVRUIFix.Tests
             Near(new Vector3(0f, -0.1f, -1.2f), panel);
             // The background fill below it, the FPS counter on top, the HUD layers between.
             Assert.Equal(0u, Overlay("voidcrew.vruifix.fill").SortOrder);
-            Assert.Equal(3u, Overlay("voidcrew.vruifix.fps").SortOrder);
+            Assert.Equal(3u, Overlay(HudLayers.FpsOverlayKey).SortOrder);
             Assert.All(HudLayers.All, layer => Assert.Equal(2u, Overlay(HudLayers.OverlayKey(layer)).SortOrder));
         }
 
